@@ -365,7 +365,7 @@ namespace COTLMultiplayerExpansion
             }
             CoopConversationSession.EmergencyRecoverAll();
             RestorePlayers();
-            Patches.EmergencyStabilizeGroup("F10 emergency", forceReleaseConversation: true);
+            Patches.EmergencyStabilizeGroup("F10 emergency", regroup: true);
             UINavigatorNew navigator = UINavigatorNew.Instance;
             if (navigator != null)
                 navigator.AllowInputOnlyFromPlayer = PlayerFarming.Instance;

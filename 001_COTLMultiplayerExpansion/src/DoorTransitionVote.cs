@@ -418,6 +418,20 @@ namespace COTLMultiplayerExpansion
         }
 
         /// <summary>
+        /// Runs the open vote each frame: reads DENY, counts down in unscaled time and resolves the
+        /// vote when the timer runs out.
+        /// </summary>
+        private void Update()
+        {
+            if (!_active) return;
+            PollDenyInputs();
+            if (!_active) return;
+            _remaining -= Time.unscaledDeltaTime * GetCountdownSpeed();
+            RefreshVoteUI();
+            if (_remaining <= 0f) ResolveTimedVote();
+        }
+
+        /// <summary>
         /// Counts only votes from players who are active now, so stale slots left in the sets are
         /// ignored.
         /// </summary>

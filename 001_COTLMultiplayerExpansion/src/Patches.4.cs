@@ -182,7 +182,7 @@ namespace COTLMultiplayerExpansion
                 {
                     if (p != null)
                     {
-                        EnsurePodiumCloneOwner(p, slot, player, refresh: true);
+                        EnsurePodiumCloneOwner(p, slot, player, forceInteractable: true);
                         Plugin.Log.LogInfo($"[MP] Refreshed podium clone state for slot {slot} on {p.name}");
                     }
                 }

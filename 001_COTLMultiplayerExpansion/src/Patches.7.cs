@@ -491,6 +491,14 @@ public static partial class Patches
         }
     }
 
+    /// <summary>
+    /// Called from the Lamb heartbeat. No enemy-group patch is registered and nothing in the code
+    /// says what it should change, so it does nothing.
+    /// </summary>
+    private static void EnemyGroupsChance_InitEnemies_Prefix()
+    {
+    }
+
     public static void PlayerFarming_Update_Camera(PlayerFarming __instance)
     {
         // The Lamb's Update acts as the global heartbeat, so these checks run once per frame

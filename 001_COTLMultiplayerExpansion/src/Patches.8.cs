@@ -319,6 +319,12 @@ public static partial class Patches
         return null;
     }
 
+    private sealed class PlayerListScopeState
+    {
+        public int SavedPlayersCount;
+        public List<PlayerFarming> HiddenPlayers;
+    }
+
     private static void BeginTwoPlayerListScope(string reason)
     {
         var state = new PlayerListScopeState { SavedPlayersCount = PlayerFarming.playersCount };
@@ -769,6 +775,20 @@ public static partial class Patches
         }
         catch { }
         return false;
+    }
+
+    /// <summary>
+    /// True while the temple cannot be left: the altar is activated, activating or holds a frozen
+    /// co-op player, or the sin/sermon flow at the altar (conversation, letterbox, blocked pause) runs.
+    /// </summary>
+    internal static bool IsTempleBusyForExit()
+    {
+        Interaction_TempleAltar altar = UnityEngine.Object.FindObjectOfType<Interaction_TempleAltar>();
+        if (altar == null) return false;
+        if (GetBoolField(_templeAltarActivatedField, altar) || GetBoolField(_templeAltarActivatingField, altar)
+            || GetBoolField(_templeAltarCoopPlayerFrozenField, altar))
+            return true;
+        return IsTempleSinOrConversationFlowActive();
     }
 
     private static bool WillTempleSinOnboardingRun()

@@ -1,0 +1,41 @@
+// Stand-in for the game's Health_Manager (the HUD part holding the players' heart bars): only the members the plug-ins use.
+using UnityEngine;
+
+public class Health_Manager : MonoBehaviour
+{
+    private HUD_Hearts health_firstPlayer;
+    private HUD_Hearts health_secondPlayer;
+    private GameObject healthDungeonTwoPlayer;
+
+    private void Awake()
+    {
+        if (health_firstPlayer == null)
+            health_firstPlayer = CreateBar("HUD_Hearts_P1", transform);
+        if (healthDungeonTwoPlayer == null)
+        {
+            healthDungeonTwoPlayer = new GameObject("HealthDungeonTwoPlayer", typeof(RectTransform));
+            healthDungeonTwoPlayer.transform.SetParent(transform, false);
+            ((RectTransform)healthDungeonTwoPlayer.transform).anchoredPosition = new Vector2(0f, -50f);
+            health_secondPlayer = CreateBar("HUD_Hearts_P2", healthDungeonTwoPlayer.transform);
+            healthDungeonTwoPlayer.SetActive(false);
+        }
+    }
+
+    private static HUD_Hearts CreateBar(string name, Transform parent)
+    {
+        GameObject bar = new GameObject(name, typeof(RectTransform));
+        bar.transform.SetParent(parent, false);
+        ((RectTransform)bar.transform).sizeDelta = new Vector2(300f, 40f);
+        return bar.AddComponent<HUD_Hearts>();
+    }
+
+    // The Lamb gets the first bar, the other player the second one.
+    public void Init(PlayerFarming p)
+    {
+        HUD_Hearts bar = p.isLamb ? health_firstPlayer : health_secondPlayer;
+        if (!p.isLamb)
+            healthDungeonTwoPlayer.SetActive(true);
+        bar.InitDungeon(p);
+        p.hudHearts = bar;
+    }
+}
