@@ -1,18 +1,8 @@
 // Stand-in: namespaces the plug-ins import but take nothing from; each holds an empty marker so the import compiles.
-namespace MMTools { internal class __NsMarker {} }
-namespace MMBiomeGeneration { internal class __NsMarker {} }
-namespace Lamb.UI { internal class __NsMarker {} }
-namespace Lamb.UI.PauseMenu { internal class __NsMarker {} }
 namespace Lamb.UI.FollowerSelect { internal class __NsMarker {} }
-namespace Lamb.UI.DeathScreen { internal class __NsMarker {} }
 namespace Lamb.UI.PauseScreen { internal class __NsMarker {} }
-namespace Lamb.UI.KitchenMenu { internal class __NsMarker {} }
-namespace Lamb.UI.FollowerInteractionWheel { internal class __NsMarker {} }
 namespace Lamb.UI.BuildMenu { internal class __NsMarker {} }
 namespace Lamb.UI.BiomeMap { internal class __NsMarker {} }
-namespace Unify { internal class __NsMarker {} }
-namespace Unify.Input { internal class __NsMarker {} }
-namespace src.UINavigator { internal class __NsMarker {} }
 namespace src.UI { internal class __NsMarker {} }
 namespace src.UI.Overlays.TwoChoiceOverlay { internal class __NsMarker {} }
 namespace src.UI.Menus { internal class __NsMarker {} }
