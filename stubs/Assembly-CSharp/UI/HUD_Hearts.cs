@@ -61,6 +61,8 @@ public class HUD_Hearts : MonoBehaviour
         playerFarming = p;
         currentWeapon = p.currentWeapon;
         currentCurse = p.currentCurse;
+        if (faithAmmo != null)
+            faithAmmo.Init(p);
         if (coopIndicatorIcon != null)
             coopIndicatorIcon.SetUsername(p.playerID);
         TrackHealth(p.health);

@@ -26,10 +26,12 @@ public class Health_Manager : MonoBehaviour
         GameObject bar = new GameObject(name, typeof(RectTransform));
         bar.transform.SetParent(parent, false);
         ((RectTransform)bar.transform).sizeDelta = new Vector2(300f, 40f);
-        return bar.AddComponent<HUD_Hearts>();
+        HUD_Hearts hearts = bar.AddComponent<HUD_Hearts>();
+        bar.SetActive(false);
+        return hearts;
     }
 
-    // The Lamb gets the first bar, the other player the second one.
+    // The Lamb gets the first bar, the other player the second one; a bar shows once it has its player.
     public void Init(PlayerFarming p)
     {
         HUD_Hearts bar = p.isLamb ? health_firstPlayer : health_secondPlayer;
@@ -37,5 +39,6 @@ public class Health_Manager : MonoBehaviour
             healthDungeonTwoPlayer.SetActive(true);
         bar.InitDungeon(p);
         p.hudHearts = bar;
+        bar.gameObject.SetActive(true);
     }
 }
