@@ -62,13 +62,13 @@ public class Interaction_Fishing : Interaction
     private IEnumerator FishCaughtIE(int playerIndex)
     {
         yield return null;
-        Debug.Log("Fish caught by player " + playerIndex);
+        Debug.Log("Fish caught by player " + playerIndex + " of " + PlayerFarming.players.Count);
     }
 
     private IEnumerator NoCatch(int playerIndex)
     {
         yield return null;
-        Debug.Log("No catch for player " + playerIndex);
+        Debug.Log("No catch for player " + playerIndex + " of " + PlayerFarming.players.Count);
     }
 }
 

@@ -23,13 +23,14 @@ public class Interaction_PlayerClearRubble : Interaction
         StartCoroutine(DoBuild(player));
     }
 
-    // A working player keeps the button down for as long as they stay in the work state.
+    // A working player keeps the button down for as long as they stay in the work state and hold interact.
     private void Update()
     {
         for (int i = activatingPlayers.Count - 1; i >= 0; i--)
         {
             PlayerFarming player = activatingPlayers[i];
-            buttonDown[PlayerFarming.players.IndexOf(player)] = player.state.CURRENT_STATE == StateMachine.State.Custom;
+            buttonDown[PlayerFarming.players.IndexOf(player)] = player.state.CURRENT_STATE == StateMachine.State.Custom
+                && InputManager.Gameplay.GetInteractButtonHeld(player);
         }
     }
 
@@ -68,13 +69,14 @@ public class Interaction_Woodcutting : Interaction
         StartCoroutine(DoWoodCutting(player));
     }
 
-    // A working player keeps the button down for as long as they stay in the work state.
+    // A working player keeps the button down for as long as they stay in the work state and hold interact.
     private void Update()
     {
         for (int i = activatingPlayers.Count - 1; i >= 0; i--)
         {
             PlayerFarming player = activatingPlayers[i];
-            buttonDown[PlayerFarming.players.IndexOf(player)] = player.state.CURRENT_STATE == StateMachine.State.Custom;
+            buttonDown[PlayerFarming.players.IndexOf(player)] = player.state.CURRENT_STATE == StateMachine.State.Custom
+                && InputManager.Gameplay.GetInteractButtonHeld(player);
         }
     }
 
@@ -113,13 +115,14 @@ public class Interaction_WoodcuttingRubble : Interaction
         StartCoroutine(DoWoodCutting(player));
     }
 
-    // A working player keeps the button down for as long as they stay in the work state.
+    // A working player keeps the button down for as long as they stay in the work state and hold interact.
     private void Update()
     {
         for (int i = activatingPlayers.Count - 1; i >= 0; i--)
         {
             PlayerFarming player = activatingPlayers[i];
-            buttonDown[PlayerFarming.players.IndexOf(player)] = player.state.CURRENT_STATE == StateMachine.State.Custom;
+            buttonDown[PlayerFarming.players.IndexOf(player)] = player.state.CURRENT_STATE == StateMachine.State.Custom
+                && InputManager.Gameplay.GetInteractButtonHeld(player);
         }
     }
 
@@ -158,13 +161,14 @@ public class Interaction_Berries : Interaction
         StartCoroutine(PickBerries(player));
     }
 
-    // A working player keeps the button down for as long as they stay in the work state.
+    // A working player keeps the button down for as long as they stay in the work state and hold interact.
     private void Update()
     {
         for (int i = activatingPlayers.Count - 1; i >= 0; i--)
         {
             PlayerFarming player = activatingPlayers[i];
-            buttonDown[PlayerFarming.players.IndexOf(player)] = player.state.CURRENT_STATE == StateMachine.State.Custom;
+            buttonDown[PlayerFarming.players.IndexOf(player)] = player.state.CURRENT_STATE == StateMachine.State.Custom
+                && InputManager.Gameplay.GetInteractButtonHeld(player);
         }
     }
 
@@ -203,13 +207,14 @@ public class Interaction_ClearToxicWaste : Interaction
         StartCoroutine(DoClean(player));
     }
 
-    // A working player keeps the button down for as long as they stay in the work state.
+    // A working player keeps the button down for as long as they stay in the work state and hold interact.
     private void Update()
     {
         for (int i = activatingPlayers.Count - 1; i >= 0; i--)
         {
             PlayerFarming player = activatingPlayers[i];
-            buttonDown[PlayerFarming.players.IndexOf(player)] = player.state.CURRENT_STATE == StateMachine.State.Custom;
+            buttonDown[PlayerFarming.players.IndexOf(player)] = player.state.CURRENT_STATE == StateMachine.State.Custom
+                && InputManager.Gameplay.GetInteractButtonHeld(player);
         }
     }
 

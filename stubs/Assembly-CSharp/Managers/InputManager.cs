@@ -28,6 +28,12 @@ public class RewiredGameplayInputSource
         return player != null && player.GetButtonDown(InteractAction);
     }
 
+    public bool GetInteractButtonHeld(PlayerFarming playerFarming = null)
+    {
+        Player player = InputManager.RewiredPlayerOf(playerFarming);
+        return player != null && player.GetButton(InteractAction);
+    }
+
     public bool GetAdvanceDialogueButtonDown(PlayerFarming playerFarming = null)
     {
         Player player = InputManager.RewiredPlayerOf(playerFarming);

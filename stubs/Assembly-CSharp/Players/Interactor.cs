@@ -4,4 +4,16 @@ using UnityEngine;
 public class Interactor : MonoBehaviour
 {
     public Interaction CurrentInteraction;
+
+    // Pressing interact starts the current interaction; holding it on keeps the hold progress going.
+    private void Update()
+    {
+        PlayerFarming player = GetComponent<PlayerFarming>();
+        if (CurrentInteraction == null || !CurrentInteraction.Interactable || player == null)
+            return;
+        if (InputManager.Gameplay.GetInteractButtonDown(player))
+            CurrentInteraction.OnInteract(player.state);
+        else if (InputManager.Gameplay.GetInteractButtonHeld(player))
+            CurrentInteraction.OnHoldProgressDown(null, player);
+    }
 }
