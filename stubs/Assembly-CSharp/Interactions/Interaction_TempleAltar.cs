@@ -29,6 +29,14 @@ public class Interaction_TempleAltar : Interaction
             Collider.enabled = false;
         if (state != null)
             state.CURRENT_STATE = StateMachine.State.InActive;
+        // The other co-op players walk to their prayer spots.
+        foreach (PlayerFarming other in PlayerFarming.players)
+        {
+            if (other == playerFarming || other.state == null)
+                continue;
+            other.GoToAndStopping = true;
+            other.state.CURRENT_STATE = StateMachine.State.InGoToPrayer;
+        }
         StartCoroutine(TryOnboardSin(() => StartCoroutine(DelayMenu())));
     }
 
@@ -43,7 +51,7 @@ public class Interaction_TempleAltar : Interaction
         callback?.Invoke();
     }
 
-    // Opens the menu one frame later; the other co-op players are held in prayer meanwhile.
+    // Opens the menu one frame later; the other co-op players, arrived, are held in prayer meanwhile.
     private IEnumerator DelayMenu()
     {
         yield return null;
@@ -52,6 +60,7 @@ public class Interaction_TempleAltar : Interaction
             PlayerFarming other = PlayerFarming.players[i];
             if (other == playerFarming || other.state == null)
                 continue;
+            other.GoToAndStopping = false;
             other.state.CURRENT_STATE = StateMachine.State.InteractingPrayer;
             other.state.LockStateChanges = true;
             CoopPlayerFrozen = true;
