@@ -412,6 +412,7 @@ namespace COTLMultiplayerExpansion
                     cloneList.Add(newPod);
                     _podiumOwnerSlotByInstanceId[newPod.GetInstanceID()] = slot;
                     EnsurePodiumCloneOwner(newPod, slot, null, true);
+                    if (FindActivePlayerBySlot(slot) == null) newPod.StartCoroutine(DeferredEnsurePodiumOwner(newPod, slot));
 
                     Plugin.Log.LogInfo($"Extra {podLabel} podium P{slot + 1} at {spotPos} (free interact)");
                 }
