@@ -59,16 +59,19 @@ public class Interaction_Ranchable : Interaction
         }
     }
 
-    // While the animal follows its player near the furnace, the drop-off point shows whether it would be taken.
+    // A following animal's label names the player leading it; near the furnace the drop-off point shows whether it would be taken.
     public string GetLabel()
     {
-        if (CurrentState == State.Following && furnace != null)
+        if (CurrentState != State.Following)
+            return "Lead";
+        string owner = " (P" + (playerFarming.playerID + 1) + ")";
+        if (furnace != null)
         {
             bool accept = furnace.CanAddFuel();
             furnace.dropOffAnimalFurnace.SetDropOffState(true, accept);
-            return accept ? "Feed furnace" : "Release";
+            return (accept ? "Feed furnace" : "Release") + owner;
         }
-        return CurrentState == State.Following ? "Release" : "Lead";
+        return "Release" + owner;
     }
 
     // Leads the animal, feeds it to a furnace that takes fuel, or lets it go.

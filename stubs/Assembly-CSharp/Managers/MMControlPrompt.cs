@@ -1,4 +1,5 @@
 // Stand-in for the game's MMTools.MMControlPrompt (a button prompt shown for an action): only the members the plug-ins use.
+using System.Collections.Generic;
 using Rewired;
 using UnityEngine;
 
@@ -6,13 +7,15 @@ namespace MMTools;
 
 public class MMControlPrompt : MonoBehaviour
 {
-    public ActionElementMap actionElementMap;
-    public Controller controller;
+    // The button art the game ships, per controller name and element; a controller it has no art for has no entry.
+    public static readonly Dictionary<string, Sprite[]> ControllerArt = new Dictionary<string, Sprite[]>();
 
-    // The prompt shows the binding of the action on that controller.
+    public Sprite sprite;
+
+    // The prompt shows the art of the action's element on that controller.
     public void AssignPrompt(ActionElementMap actionElementMap, Controller controller, bool forceUpdate)
     {
-        this.actionElementMap = actionElementMap;
-        this.controller = controller;
+        ControllerArt.TryGetValue(controller.name, out Sprite[] art);
+        sprite = art[actionElementMap.elementIndex];
     }
 }
