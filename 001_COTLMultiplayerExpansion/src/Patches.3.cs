@@ -304,7 +304,7 @@ namespace COTLMultiplayerExpansion
             }
 
             List<Joystick> joysticks = new List<Joystick>(ReInput.controllers.Joysticks);
-            for (int i = 0; i < gpOptions.Length && i < joysticks.Count; i++)
+            for (int i = 0; i < gpOptions.Length && i < joysticks.Count && i < 8; i++)
             {
                 Joystick joy = joysticks[i];
                 // Find which player slot this joystick belongs to

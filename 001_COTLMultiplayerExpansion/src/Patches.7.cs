@@ -507,6 +507,7 @@ public static partial class Patches
         {
             EnemyGroupsChance_InitEnemies_Prefix();
             CoopConversationSession.Tick();
+            CoopEmergencyEscape.Tick();
             if (Time.unscaledTime >= _nextConversationFreedomAt) { _nextConversationFreedomAt = Time.unscaledTime + 0.1f; ReleasePlayersForPersonalConversation(); }
             if (CoopManager.CoopActive && Time.unscaledTime >= _nextAliveAnimationWatchdogAt && PlayerFarming.players != null)
             {

@@ -13,7 +13,8 @@ public class StartTests
     public void BothPluginsLoadAndPatchEveryTarget()
     {
         Host.LoadPlugins();
-        var lines = ManualLogSource.Lines;
+        // Only the lines of loading: other tests may run first in the same process.
+        var lines = ManualLogSource.Lines.TakeWhile(l => !l.Contains("Rewired runtime player profiles ready")).ToList();
 
         Assert.True(Chainloader.PluginInfos.ContainsKey("com.cotlmp.multiplayerexpansion"));
         Assert.True(Chainloader.PluginInfos.ContainsKey("com.cotlmp.enemyspawnscaling"));
