@@ -15,14 +15,16 @@ public static class Host
     public static string Root => AppContext.BaseDirectory;
 
     // Loads the plug-ins once per process (Harmony patches are process-wide), then lets Rewired build its players.
-    public static void LoadPlugins()
+    // gameFolder: a game folder with its own BepInEx/plugins (default: the host's own folder).
+    public static void LoadPlugins(string gameFolder = null)
     {
         if (_loaded) return;
         _loaded = true;
-        Chainloader.RootFolder = Path.Combine(Root, "BepInEx");
-        Chainloader.ConfigFolder = Path.Combine(Root, "BepInEx", "config");
-        PlayerPrefs.FilePath = Path.Combine(Root, "PlayerPrefs.txt");
-        Chainloader.LoadPlugins(Path.Combine(Root, "BepInEx", "plugins"));
+        string game = gameFolder ?? Root;
+        Chainloader.RootFolder = Path.Combine(game, "BepInEx");
+        Chainloader.ConfigFolder = Path.Combine(game, "BepInEx", "config");
+        PlayerPrefs.FilePath = Path.Combine(game, "PlayerPrefs.txt");
+        Chainloader.LoadPlugins(Path.Combine(game, "BepInEx", "plugins"));
         ReInput.InitializePlayers();
     }
 
