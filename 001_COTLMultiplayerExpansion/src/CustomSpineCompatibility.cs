@@ -838,8 +838,7 @@ namespace COTLMultiplayerExpansion
 
         private static void OnDropdownChanged(int slot, int index)
         {
-            // The index refers to the options the dropdown itself shows, which can differ from the
-            // current list when only some dropdowns received an update.
+            // The index refers to the options the dropdown itself shows.
             string[] options = GetDropdownOptions(SlotDropdowns[slot]) ?? _dropdownOptions;
             if (index >= 0 && index < options.Length)
                 SetSlotChoice(slot, options[index], updateDropdown: false);
@@ -1015,10 +1014,8 @@ namespace COTLMultiplayerExpansion
             }
 
             _dropdownOptions = choices.ToArray();
-            // Only players 3 and 4 have their option lists updated here; the other dropdowns keep
-            // the list they were created with.
-            SetDropdownOptions(SlotDropdowns[2], _dropdownOptions);
-            SetDropdownOptions(SlotDropdowns[3], _dropdownOptions);
+            for (int slot = 2; slot < 8; slot++)
+                SetDropdownOptions(SlotDropdowns[slot], _dropdownOptions);
         }
 
         private static string[] GetDropdownOptions(object dropdown)

@@ -49,7 +49,7 @@ public static class CustomSkinManager
     public static void PlayerFarming_Start(PlayerFarming __instance)
     {
         if (CustomPlayerSpines.TryGetValue(Selection(__instance), out SkeletonDataAsset asset))
-            __instance.Spine.skeletonDataAsset = asset;
+            UseSpine(__instance, asset);
     }
 
     // Prefix on PlayerFarming.SetSkin: for a selected spine, builds its skin instead of the game's.
@@ -58,7 +58,7 @@ public static class CustomSkinManager
         string selection = Selection(__instance);
         if (!CustomPlayerSpines.TryGetValue(selection, out SkeletonDataAsset asset))
             return true;
-        __instance.Spine.skeletonDataAsset = asset;
+        UseSpine(__instance, asset);
         __result = new Skin(selection);
         __instance.Spine.skeleton.SetSkin(__result);
         return false;
@@ -69,6 +69,15 @@ public static class CustomSkinManager
     {
         PlayerFarming_Start(__instance);
         return true;
+    }
+
+    // A player whose spine changes gets a new skeleton made from it.
+    private static void UseSpine(PlayerFarming player, SkeletonDataAsset asset)
+    {
+        if (player.Spine.skeletonDataAsset == asset)
+            return;
+        player.Spine.skeletonDataAsset = asset;
+        player.Spine.skeleton = new Skeleton(new SkeletonData());
     }
 
     private static string Selection(PlayerFarming player)
