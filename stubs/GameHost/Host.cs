@@ -28,12 +28,17 @@ public static class Host
         ReInput.InitializePlayers();
     }
 
-    // Clears the previous scene and its joysticks, then opens the base scene with the Lamb and runs one frame.
+    // Clears the previous scene and its joysticks, waits out a loading pause, then opens the base scene with the Lamb and runs one frame.
     public static void OpenBaseScene(FollowerLocation location = FollowerLocation.Base, bool coop = true)
     {
         LoadPlugins();
+        // The previous session leaves co-op, so the plug-ins forget its extra players.
+        CoopManager.CoopActive = false;
+        CoopManager.RefreshCoopPlayerRewired();
         FrameLoop.ClearScene(true);
         foreach (Joystick joystick in ReInput.controllers.Joysticks.ToArray()) ReInput.DisconnectJoystick(joystick);
+        // A loading pause: the plug-ins' timed recovery windows of the previous scene run out before the next one.
+        FrameLoop.Run(10f);
         SceneManager.LoadScene(location == FollowerLocation.Base ? "Base Biome 1" : "Dungeon");
         PlayerFarming.Location = location;
         CoopManager.CoopActive = coop;
