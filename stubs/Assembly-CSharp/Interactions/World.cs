@@ -1,8 +1,10 @@
 // Stand-in for the game's world triggers and structures (Door, EnterBuilding, WaterInteraction, Structure, StructuresData): only the members the plug-ins use.
 using System.Collections.Generic;
+using MMBiomeGeneration;
+using MMTools;
 using UnityEngine;
 
-// A dungeon room door: the first player who walks into it uses it.
+// A dungeon room door: the first player who walks into it uses it, and the dungeon moves on to the next room.
 public class Door : MonoBehaviour
 {
     public int ConnectionType;
@@ -13,6 +15,8 @@ public class Door : MonoBehaviour
         if (Used || collision == null || collision.GetComponent<PlayerFarming>() == null)
             return;
         Used = true;
+        if (BiomeGenerator.Instance != null)
+            BiomeGenerator.Instance.ChangeRoom(new BiomeRoom { GameObjectPath = name });
     }
 }
 
@@ -27,6 +31,8 @@ public class EnterBuilding : MonoBehaviour
         if (_triggered || collision == null || collision.GetComponent<PlayerFarming>() == null)
             return;
         _triggered = true;
+        MMTransition.Play(MMTransition.TransitionType.ChangeScene, MMTransition.Effect.BlackFade, null, 1f, null,
+            () => PlayerFarming.Location = Destination, null);
     }
 }
 

@@ -10,7 +10,8 @@ public class MMTransition : MonoBehaviour
 {
     public enum TransitionType
     {
-        ChangeRoom
+        ChangeRoom,
+        ChangeScene
     }
 
     public enum Effect
@@ -37,7 +38,7 @@ public class MMTransition : MonoBehaviour
         mmTransition.StartCoroutine(mmTransition.ChangeRoomRoutine(sceneToLoad, duration, callback, onComplete));
     }
 
-    // A transition waiting in its fade goes on at once.
+    // A transition past its full black fades back in at once; a fade to black still running goes on as it was.
     public static void ResumePlay()
     {
         if (mmTransition != null)
@@ -53,7 +54,7 @@ public class MMTransition : MonoBehaviour
 
     private IEnumerator ChangeRoomRoutine(string sceneToLoad, float duration, Action callback, Action onComplete)
     {
-        for (float t = 0f; t < duration / 2f && !resume; t += Time.deltaTime)
+        for (float t = 0f; t < duration / 2f; t += Time.deltaTime)
             yield return null;
         if (!string.IsNullOrEmpty(sceneToLoad))
             SceneManager.LoadScene(sceneToLoad);
