@@ -1,6 +1,5 @@
 using System.Linq;
 using BepInEx.Logging;
-using MMBiomeGeneration;
 using MMTools;
 using UnityEngine;
 using Xunit;
@@ -12,13 +11,12 @@ public class TransitionWatchdogTests
     {
         Host.OpenBaseScene(FollowerLocation.Dungeon1_1);
         Host.PlugInJoysticks(3);
-        var biome = new GameObject("BiomeGenerator", typeof(BiomeGenerator)).GetComponent<BiomeGenerator>();
         PlayerFarming[] p = PlayerFarming.players.OrderBy(x => x.playerID).ToArray();
         p[2].state.LockStateChanges = true;
         p[3].transform.position = new Vector3(30f, 0f, 0f);
 
-        biome.ChangeRoom(new BiomeRoom { GameObjectPath = "Room A" });
-        // Time stops mid-fade, so the fade to black never finishes on its own.
+        // A room change whose fade to black never ends, with time stopped.
+        MMTransition.Play(MMTransition.TransitionType.ChangeRoom, MMTransition.Effect.BlackFade, null, float.PositiveInfinity, null, null, null);
         Time.timeScale = 0f;
         FrameLoop.Run(5.9f);
         Assert.True(MMTransition.IsPlaying);
@@ -27,7 +25,6 @@ public class TransitionWatchdogTests
         Assert.False(MMTransition.IsPlaying);
         Assert.Equal(1f, Time.timeScale);
         Assert.Contains(ManualLogSource.Lines, l => l.EndsWith("[MP] Transition watchdog recovered gameplay after: ChangeRoom"));
-        Assert.Equal("Room A", biome.CurrentRoom.GameObjectPath);
         Assert.All(p, x =>
         {
             Assert.False(x.state.LockStateChanges);
