@@ -607,7 +607,7 @@ public static partial class Patches
                 int owner = FindJoystickOwnerSlot(j);
                 // Preferred candidates are unowned joysticks, or ones held by a slot that does not
                 // need to keep them. A joystick owned by slot 0 is only a fallback.
-                if (owner < 0 || !IsSlotExpectedToKeepJoystick(owner, activeGoatSlots))
+                if (owner < 0 || (owner != 0 && !IsSlotExpectedToKeepJoystick(owner, activeGoatSlots)))
                 {
                     candidate = j;
                     candidateOwner = owner;

@@ -210,6 +210,7 @@ namespace COTLMultiplayerExpansion
             harmony.Patch(
                 original: AccessTools.Method(typeof(PlayerFarming), nameof(PlayerFarming.PositionAllPlayers),
                     new System.Type[] { typeof(Vector3), typeof(bool) }),
+                prefix: new HarmonyMethod(typeof(Patches), nameof(Patches.PositionAllPlayers_Prefix)),
                 postfix: new HarmonyMethod(typeof(Patches), nameof(Patches.PositionAllPlayers_Postfix)));
 
             // Username label for extra-player indicators
