@@ -34,9 +34,16 @@ public static class Host
         LoadPlugins();
         FrameLoop.ClearScene(true);
         foreach (Joystick joystick in ReInput.controllers.Joysticks.ToArray()) ReInput.DisconnectJoystick(joystick);
+        CoopManager.CoopActive = coop;
+        LoadScene(location);
+    }
+
+    // A scene change (e.g. a new run): the old scene's objects go, Rewired and its joysticks stay; the new scene's
+    // camera and managers come up (CoopManager.Start brings back the Lamb) and one frame runs.
+    public static void LoadScene(FollowerLocation location)
+    {
         SceneManager.LoadScene(location == FollowerLocation.Base ? "Base Biome 1" : "Dungeon");
         PlayerFarming.Location = location;
-        CoopManager.CoopActive = coop;
 
         new GameObject("Main Camera", typeof(Camera), typeof(CameraManager), typeof(CameraFollowTarget)) { tag = "MainCamera" };
         new GameObject("Managers", typeof(GameManager), typeof(CoopManager), typeof(AudioManager));
