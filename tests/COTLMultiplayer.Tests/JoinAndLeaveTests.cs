@@ -10,6 +10,7 @@ public class JoinAndLeaveTests
     [Fact]
     public void JoysticksJoinUpToEightPlayersWhoAreLaidOutAndLeaveWhenPulled()
     {
+        Host.OpenBaseScene(coop: false); // solo first: the plug-in forgets extra slots of earlier scenes
         Host.OpenBaseScene();
         Host.PlugInJoysticks(8); // the 9th pad finds no free slot
         FrameLoop.Run(1f);
@@ -33,5 +34,6 @@ public class JoinAndLeaveTests
         Assert.Contains(ManualLogSource.Lines, l => l.EndsWith("Removing playerID 4 (auto-disconnect)"));
 
         FrameLoop.Run(8.5f); // lets the remove guard and the auto-remove cooldown run out
+        Host.OpenBaseScene(coop: false);
     }
 }

@@ -8,6 +8,7 @@ public class RespawnTests
     [Fact]
     public void WakingThePartyRespawnsALostExtraPlayerAwake()
     {
+        Host.OpenBaseScene(coop: false); // solo first: the plug-in forgets extra slots of earlier scenes
         Host.OpenBaseScene(FollowerLocation.Dungeon1_1);
         Host.PlugInJoysticks(4);
         FrameLoop.Run(3f);
@@ -24,11 +25,13 @@ public class RespawnTests
         Assert.True(back.health.HP >= 1f);
 
         FrameLoop.Run(3f); // lets the revive routines finish
+        Host.OpenBaseScene(coop: false);
     }
 
     [Fact]
     public void ANewRunRespawnsTheExtraPlayersOnceTheLambIsBack()
     {
+        Host.OpenBaseScene(coop: false); // solo first: the plug-in forgets extra slots of earlier scenes
         Host.OpenBaseScene(FollowerLocation.Dungeon1_1);
         Host.PlugInJoysticks(4);
         FrameLoop.Run(1f);
@@ -40,5 +43,6 @@ public class RespawnTests
 
         Assert.Contains(ManualLogSource.Lines, l => l.EndsWith("NewRun_Prefix: saved 3 extra slot(s) for dungeon respawn"));
         Assert.Equal(new[] { 0, 1, 2, 3, 4 }, PlayerFarming.players.Select(p => p.playerID));
+        Host.OpenBaseScene(coop: false);
     }
 }

@@ -373,14 +373,14 @@ public class MonoBehaviour : Behaviour
     }
     public Coroutine StartCoroutine(string methodName) =>
         StartCoroutine((IEnumerator)GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null));
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
+    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
     public void StopCoroutine(IEnumerator routine)
     {
-        foreach (Coroutine co in FrameLoop.coroutines) if (co.owner == this && co.Holds(routine)) co.done = true;
+        foreach (Coroutine co in FrameLoop.coroutines.ToArray()) if (co.owner == this && co.Holds(routine)) co.Stop();
     }
     public void StopAllCoroutines()
     {
-        foreach (Coroutine co in FrameLoop.coroutines) if (co.owner == this) co.done = true;
+        foreach (Coroutine co in FrameLoop.coroutines.ToArray()) if (co.owner == this) co.Stop();
     }
     public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
     private IEnumerator InvokeLater(string methodName, float time)

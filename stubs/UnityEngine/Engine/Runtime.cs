@@ -60,6 +60,7 @@ public static class FrameLoop
     {
         foreach (GameObject go in GameObject.all.ToArray())
             if (go && go.transform.parent == null && !(keepPersistent && go.dontDestroyOnLoad)) Object.DestroyNow(go);
+        foreach (Coroutine co in coroutines.ToArray()) if (!co.owner) co.Stop();
         coroutines.RemoveAll(c => !c.owner);
         pendingDestroy.Clear();
         timedDestroy.Clear();
@@ -73,7 +74,7 @@ public static class FrameLoop
     {
         foreach (Coroutine co in coroutines.ToArray())
         {
-            if (co.done || !co.owner || !co.owner.gameObject.activeInHierarchy) { co.done = true; continue; }
+            if (co.done || !co.owner || !co.owner.gameObject.activeInHierarchy) { co.Stop(); continue; }
             if (co.WaitsForEndOfFrame == endOfFrame) co.Step();
         }
         coroutines.RemoveAll(c => c.done);
@@ -91,6 +92,18 @@ public sealed class Coroutine : YieldInstruction
     internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; _stack.Push(routine); }
     internal bool Holds(IEnumerator routine) => _stack.Contains(routine);
     internal bool WaitsForEndOfFrame => _wait is WaitForEndOfFrame;
+
+    // A coroutine stopped before its end (StopCoroutine, its object destroyed or inactive) disposes its
+    // enumerators, so their finally blocks run.
+    internal void Stop()
+    {
+        done = true;
+        while (_stack.Count > 0)
+        {
+            try { (_stack.Pop() as IDisposable)?.Dispose(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+    }
 
     internal void Step()
     {
