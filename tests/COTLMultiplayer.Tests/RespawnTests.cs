@@ -24,7 +24,7 @@ public class RespawnTests
         Assert.False(back.IsKnockedOut);
         Assert.True(back.health.HP >= 1f);
 
-        FrameLoop.Run(3f); // lets the revive routines finish
+        FrameLoop.Run(7f); // lets the revive routines and the revive window run out
         Host.OpenBaseScene(coop: false);
     }
 
@@ -35,13 +35,14 @@ public class RespawnTests
         Host.OpenBaseScene(FollowerLocation.Dungeon1_1);
         Host.PlugInJoysticks(4);
         FrameLoop.Run(1f);
+        int mark = ManualLogSource.Lines.Count;
 
         GameManager.GetInstance().NewRun();
         Host.LoadScene(FollowerLocation.Dungeon1_1);
         Assert.Equal(new[] { 0, 1 }, PlayerFarming.players.Select(p => p.playerID));
         FrameLoop.Run(8.5f); // three spawns 1 s apart, then the dungeon intro window runs out
 
-        Assert.Contains(ManualLogSource.Lines, l => l.EndsWith("NewRun_Prefix: saved 3 extra slot(s) for dungeon respawn"));
+        Assert.Contains(ManualLogSource.Lines.Skip(mark), l => l.EndsWith("NewRun_Prefix: saved 3 extra slot(s) for dungeon respawn"));
         Assert.Equal(new[] { 0, 1, 2, 3, 4 }, PlayerFarming.players.Select(p => p.playerID));
         Host.OpenBaseScene(coop: false);
     }
