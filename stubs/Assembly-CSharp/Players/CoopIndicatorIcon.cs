@@ -15,6 +15,23 @@ public class CoopIndicatorIcon : MonoBehaviour
     public bool isLambIcon;
     private bool animateOnDamaged = true;
 
+    private void Awake()
+    {
+        if (LambImage == null)
+            LambImage = CreateChild("Lamb").AddComponent<Image>();
+        if (GoatImage == null)
+            GoatImage = CreateChild("Goat").AddComponent<Image>();
+        if (UserName == null)
+            UserName = CreateChild("UserName").AddComponent<TextMeshProUGUI>();
+    }
+
+    private GameObject CreateChild(string name)
+    {
+        GameObject child = new GameObject(name, typeof(RectTransform));
+        child.transform.SetParent(transform, false);
+        return child;
+    }
+
     private void OnEnable()
     {
         if (!Icons.Contains(this))

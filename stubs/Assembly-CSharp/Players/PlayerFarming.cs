@@ -72,6 +72,12 @@ public class PlayerFarming : MonoBehaviour
             CameraBone = FindOrCreateChild("CameraBone");
         if (CoopIndicatorGoat == null)
             CoopIndicatorGoat = FindOrCreateChild("CoopIndicatorGoat");
+        // The indicator over the player: its goat icon and its number image.
+        foreach (string part in new[] { "Goat", "Text (1)" })
+        {
+            if (CoopIndicatorGoat.transform.Find(part) == null)
+                new GameObject(part, typeof(UnityEngine.UI.Image)).transform.SetParent(CoopIndicatorGoat.transform, false);
+        }
     }
 
     private void OnEnable()

@@ -31,6 +31,18 @@ public class Health_Manager : MonoBehaviour
         return hearts;
     }
 
+    // In a dungeon each player gets a bar when the HUD starts or when the player is added.
+    private void Update()
+    {
+        if (!GameManager.IsDungeon(PlayerFarming.Location))
+            return;
+        foreach (PlayerFarming player in PlayerFarming.players)
+        {
+            if (player != null && player.hudHearts == null)
+                Init(player);
+        }
+    }
+
     // The Lamb gets the first bar, the other player the second one; a bar shows once it has its player.
     public void Init(PlayerFarming p)
     {
