@@ -14,10 +14,7 @@ public class HUD_Hearts : MonoBehaviour
     private int _weaponLevel;
     private int _curseLevel;
     private List<HUD_Heart> _hearts = new List<HUD_Heart>();
-    // The health whose changes this bar follows; the bar redraws when its HP or total HP changes.
-    private HealthPlayer _trackedHealth;
     private float _shownHP = -1f;
-    private float _shownTotalHP = -1f;
     private bool createdLoop;
 
     private void Awake()
@@ -35,10 +32,12 @@ public class HUD_Hearts : MonoBehaviour
         return child;
     }
 
+    // The bar redraws whenever a player's HP or total HP changes.
     private void OnEnable()
     {
-        if (playerFarming != null)
-            TrackHealth(playerFarming.health);
+        ClearHealthEvents();
+        HealthPlayer.OnHPUpdated += OnHPUpdated;
+        HealthPlayer.OnTotalHPUpdated += OnTotalHPUpdated;
     }
 
     private void OnDisable()
@@ -48,12 +47,7 @@ public class HUD_Hearts : MonoBehaviour
 
     private void Update()
     {
-        if (_trackedHealth == null)
-            return;
-        if (_trackedHealth.totalHP != _shownTotalHP)
-            OnTotalHPUpdated(_trackedHealth);
-        if (_trackedHealth.HP != _shownHP)
-            OnHPUpdated(_trackedHealth);
+        lowHealthCheck();
     }
 
     public void InitDungeon(PlayerFarming p)
@@ -65,19 +59,13 @@ public class HUD_Hearts : MonoBehaviour
             faithAmmo.Init(p);
         if (coopIndicatorIcon != null)
             coopIndicatorIcon.SetUsername(p.playerID);
-        TrackHealth(p.health);
-    }
-
-    private void TrackHealth(HealthPlayer health)
-    {
-        _trackedHealth = health;
-        _shownHP = -1f;
-        _shownTotalHP = -1f;
+        OnTotalHPUpdated(p.health);
     }
 
     private void ClearHealthEvents()
     {
-        _trackedHealth = null;
+        HealthPlayer.OnHPUpdated -= OnHPUpdated;
+        HealthPlayer.OnTotalHPUpdated -= OnTotalHPUpdated;
     }
 
     public void SetWeapon(EquipmentType weapon, int level, PlayerFarming playerfarming)
@@ -99,7 +87,6 @@ public class HUD_Hearts : MonoBehaviour
     // One heart per two points of total HP.
     private void OnTotalHPUpdated(HealthPlayer Target)
     {
-        _shownTotalHP = Target.totalHP;
         int count = Mathf.CeilToInt(Target.totalHP / 2f);
         while (_hearts.Count < count)
         {
@@ -122,7 +109,6 @@ public class HUD_Hearts : MonoBehaviour
                 : HUD_Heart.HeartState.Empty;
             _hearts[i].SetSprite(state, true, HUD_Heart.HeartType.Red);
         }
-        lowHealthCheck();
     }
 
     // At one heart or less the bar pulses until health rises again.

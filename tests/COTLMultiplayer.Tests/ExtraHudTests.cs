@@ -1,0 +1,44 @@
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class ExtraHudTests
+{
+    private static PlayerFarming P(int n) => PlayerFarming.players.First(p => p.playerID == n - 1);
+    private static float Shown(int n) => (float)typeof(HUD_Hearts).GetField("_shownHP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(P(n).hudHearts);
+    private static bool Alerting(HUD_Hearts bar) => (bool)typeof(HUD_Hearts).GetField("createdLoop", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bar);
+
+    [Fact]
+    public void EachExtraPlayerHasOwnHeartsFervourWidgetAndSharedLowHealthAlert()
+    {
+        Host.OpenBaseScene(FollowerLocation.Dungeon1_1);
+        int start = Debug.Lines.Count;
+        Host.PlugInJoysticks(3);
+        FrameLoop.Run(1f);
+
+        float Y(int n) => ((RectTransform)P(n).hudHearts.transform).anchoredPosition.y;
+        Assert.Equal(new[] { "HUD_Hearts_P3", "HUD_Hearts_P4" }, new[] { P(3).hudHearts.name, P(4).hudHearts.name });
+        Assert.True(Y(2) > Y(3) && Y(3) > Y(4));
+
+        P(3).health.HP = 4f;
+        FrameLoop.Step();
+        Assert.Equal(new[] { 6f, 6f, 4f, 6f }, Enumerable.Range(1, 4).Select(Shown));
+
+        P(4).GetBlackSoul(1, true, true);
+        Assert.Equal(new[] { 0f, 0f, 0f }, Enumerable.Range(1, 3).Select(n => P(n).hudHearts.faithAmmo.Ammo));
+        Assert.True(P(4).hudHearts.faithAmmo.Ammo > 0f);
+
+        var widgets = HUD_Manager.Instance.GetComponentsInChildren<Image>(true).Where(i => i.name == "PlayerTwoWidget(Clone)").Select(i => i.color);
+        Assert.Superset(new[] { new Color(0.6f, 0.3f, 0.9f, 1f), new Color(1f, 0.6f, 0.1f, 1f), new Color(0.4f, 0.7f, 1f, 1f) }.ToHashSet(), widgets.ToHashSet());
+
+        P(2).health.HP = 2f;
+        FrameLoop.Step();
+        Assert.DoesNotContain(PlayerFarming.players, p => Alerting(p.hudHearts));
+        P(3).health.HP = P(4).health.HP = 2f;
+        FrameLoop.Run(0.1f);
+        Assert.Single(PlayerFarming.players, p => Alerting(p.hudHearts));
+        Assert.DoesNotContain(Debug.Lines.Skip(start), l => l.StartsWith("[Unity Exception]"));
+    }
+}
