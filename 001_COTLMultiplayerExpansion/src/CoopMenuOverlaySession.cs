@@ -634,7 +634,7 @@ namespace COTLMultiplayerExpansion
                 return;
             foreach (PlayerFarming player in PlayerFarming.players)
             {
-                if (player == null || player == _owner || player.state == null || player.state.CURRENT_STATE != StateMachine.State.InActive)
+                if (player == null || player == _owner || IsOwnerOfActiveSession(player) || player.state == null || player.state.CURRENT_STATE != StateMachine.State.InActive)
                     continue;
                 StateMachine.State restore = StateMachine.State.Idle;
                 StateMachine.State saved;

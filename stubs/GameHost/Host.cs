@@ -39,6 +39,7 @@ public static class Host
         new GameObject("Main Camera", typeof(Camera), typeof(CameraManager), typeof(CameraFollowTarget)) { tag = "MainCamera" };
         new GameObject("Managers", typeof(GameManager), typeof(CoopManager), typeof(AudioManager));
         new GameObject("HUD", typeof(RectTransform), typeof(Canvas), typeof(HUD_Manager));
+        new GameObject("UI", typeof(RectTransform), typeof(Canvas), typeof(Lamb.UI.UIManager));
         FrameLoop.Step();
     }
 

@@ -1,5 +1,7 @@
 // Stand-in for the game's smaller interactions (building, revive, heart pickups, follower/cauldron/kitchen/repair, DLC shrine): only the members the plug-ins use.
 using System.Collections.Generic;
+using Lamb.UI;
+using Lamb.UI.FollowerInteractionWheel;
 using UnityEngine;
 
 // A building site; several players may build at once only when the interaction allows it.
@@ -36,34 +38,43 @@ public class Interaction_HeartPickupBase : Interaction
     }
 }
 
+// Opens the follower's command wheel for the interacting player.
 public class interaction_FollowerInteraction : Interaction
 {
     public override void OnInteract(StateMachine state)
     {
         base.OnInteract(state);
+        UIManager.Instance.ShowFollowerInteractionWheel(GetComponent<Follower>(), new List<CommandItem>(), playerFarming);
     }
 }
 
+// Cooking a meal plays the cooking timing minigame.
 public class Interaction_Cauldron : Interaction
 {
     public override void OnInteract(StateMachine state)
     {
         base.OnInteract(state);
+        GameObject minigame = new GameObject("CookingMinigame", typeof(RectTransform));
+        minigame.transform.SetParent(UIManager.Instance.transform, false);
+        minigame.AddComponent<UICookingMinigameOverlayController>().Initialise(new StructuresData(), this);
     }
 }
 
+// Repairing plays the repair timing minigame.
 public class Interaction_RepairStructure : Interaction
 {
     public override void OnInteract(StateMachine state)
     {
         base.OnInteract(state);
+        GameObject minigame = new GameObject("RepairMinigame", typeof(RectTransform));
+        minigame.transform.SetParent(UIManager.Instance.transform, false);
+        minigame.AddComponent<UIRebuildBedMinigameOverlayController>().Initialise(new StructuresData(), this);
     }
 }
 
 // The kitchen: ShowMenu opens its menu, CookAll cooks every queued meal for the main player.
 public class Interaction_Kitchen : Interaction
 {
-    public bool MenuShown;
     public int QueuedMeals;
     public int CookedMeals;
     public PlayerFarming CookedFor;
@@ -76,7 +87,7 @@ public class Interaction_Kitchen : Interaction
 
     public void ShowMenu()
     {
-        MenuShown = true;
+        UIManager.Instance.ShowKitchenMenu();
     }
 
     public void CookAll()

@@ -1,5 +1,6 @@
 // Stand-in for the game's UIManager (opens the menus and knows whether menus block play): only the members the plug-ins use.
 using System.Collections.Generic;
+using Lamb.UI.FollowerInteractionWheel;
 using Lamb.UI.KitchenMenu;
 using Lamb.UI.PauseMenu;
 using UnityEngine;
@@ -55,6 +56,14 @@ public class UIManager : MonoSingleton<UIManager>
     public UIKitchenMenuController ShowKitchenMenu()
     {
         return Open(Create<UIKitchenMenuController>("KitchenMenu"));
+    }
+
+    public UIFollowerInteractionWheelOverlayController ShowFollowerInteractionWheel(Follower follower, List<CommandItem> commandItems, PlayerFarming playerFarming)
+    {
+        UIFollowerInteractionWheelOverlayController wheel = Create<UIFollowerInteractionWheelOverlayController>("FollowerInteractionWheel");
+        _openMenus.Add(wheel);
+        wheel.Show(follower, commandItems, true, false, playerFarming);
+        return wheel;
     }
 
     private T Create<T>(string name) where T : UIMenuBase

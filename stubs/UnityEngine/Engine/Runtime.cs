@@ -40,8 +40,10 @@ public static class FrameLoop
         RunCoroutines(true);
         foreach (var (obj, at) in timedDestroy.ToArray())
             if (at <= Time.time) { timedDestroy.Remove((obj, at)); pendingDestroy.Add(obj); }
-        foreach (Object obj in pendingDestroy.ToArray()) Object.DestroyNow(obj);
+        // What OnDisable/OnDestroy destroy in turn goes at the end of the next frame.
+        Object[] due = pendingDestroy.ToArray();
         pendingDestroy.Clear();
+        foreach (Object obj in due) Object.DestroyNow(obj);
         Input.EndFrame();
     }
 
