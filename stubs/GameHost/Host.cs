@@ -15,23 +15,30 @@ public static class Host
     public static string Root => AppContext.BaseDirectory;
 
     // Loads the plug-ins once per process (Harmony patches are process-wide), then lets Rewired build its players.
-    public static void LoadPlugins()
+    // gameFolder: a game folder with its own BepInEx/plugins (default: the host's own folder).
+    public static void LoadPlugins(string gameFolder = null)
     {
         if (_loaded) return;
         _loaded = true;
-        Chainloader.RootFolder = Path.Combine(Root, "BepInEx");
-        Chainloader.ConfigFolder = Path.Combine(Root, "BepInEx", "config");
-        PlayerPrefs.FilePath = Path.Combine(Root, "PlayerPrefs.txt");
-        Chainloader.LoadPlugins(Path.Combine(Root, "BepInEx", "plugins"));
+        string game = gameFolder ?? Root;
+        Chainloader.RootFolder = Path.Combine(game, "BepInEx");
+        Chainloader.ConfigFolder = Path.Combine(game, "BepInEx", "config");
+        PlayerPrefs.FilePath = Path.Combine(game, "PlayerPrefs.txt");
+        Chainloader.LoadPlugins(Path.Combine(game, "BepInEx", "plugins"));
         ReInput.InitializePlayers();
     }
 
-    // Clears the previous scene and its joysticks, then opens the base scene with the Lamb and runs one frame.
+    // Clears the previous scene and its joysticks, waits out a loading pause, then opens the base scene with the Lamb and runs one frame.
     public static void OpenBaseScene(FollowerLocation location = FollowerLocation.Base, bool coop = true)
     {
         LoadPlugins();
+        // The previous session leaves co-op, so the plug-ins forget its extra players.
+        CoopManager.CoopActive = false;
+        CoopManager.RefreshCoopPlayerRewired();
         FrameLoop.ClearScene(true);
         foreach (Joystick joystick in ReInput.controllers.Joysticks.ToArray()) ReInput.DisconnectJoystick(joystick);
+        // A loading pause: the plug-ins' timed recovery windows of the previous scene run out before the next one.
+        FrameLoop.Run(10f);
         SceneManager.LoadScene(location == FollowerLocation.Base ? "Base Biome 1" : "Dungeon");
         PlayerFarming.Location = location;
         CoopManager.CoopActive = coop;
