@@ -37,6 +37,7 @@ public class ConversationTests
         var npc = new GameObject("Follower", typeof(interaction_FollowerInteraction));
         p[1].interactor.CurrentInteraction = npc.GetComponent<interaction_FollowerInteraction>();
         Press(p[1], 9);
+        Object.FindObjectOfType<Lamb.UI.FollowerInteractionWheel.UIFollowerInteractionWheelOverlayController>().Hide(); // P2 picks "talk" on the wheel
         Talk(npc, 2);
         FrameLoop.Run(1f);
 
