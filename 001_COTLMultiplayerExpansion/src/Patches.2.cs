@@ -349,7 +349,9 @@ namespace COTLMultiplayerExpansion
                 }
             }
 
-            int newSlot = PlayerFarming.playersCount;
+            // The lowest slot no player holds; a pulled pad can leave a gap below the player count.
+            int newSlot = 0;
+            while (PlayerFarming.players.Exists(p => p != null && p.playerID == newSlot)) newSlot++;
             Plugin.Log.LogInfo($"OnControllerConnected: auto-assigning to slot {newSlot}");
 
             // The pad is removed from every slot before it is added, so only one player owns it.

@@ -34,6 +34,10 @@ public class JoinAndLeaveTests
         Assert.Contains(ManualLogSource.Lines, l => l.EndsWith("Removing playerID 4 (auto-disconnect)"));
 
         FrameLoop.Run(8.5f); // lets the remove guard and the auto-remove cooldown run out
+        // A pad plugged in again fills the gap instead of doubling the last slot.
+        ReInput.ConnectJoystick();
+        FrameLoop.Run(1f);
+        Assert.Equal(Enumerable.Range(0, 8), PlayerFarming.players.Select(p => p.playerID).OrderBy(id => id));
         Host.OpenBaseScene(coop: false);
     }
 }
