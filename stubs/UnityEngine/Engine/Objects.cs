@@ -16,7 +16,6 @@ public class Object
     private string _name = "";
 
     public virtual string name { get => _name; set => _name = value ?? ""; }
-    public HideFlags hideFlags { get; set; }
     public int GetInstanceID() => _id;
 
     public static implicit operator bool(Object o) => o is not null && !o.destroyed;
@@ -73,7 +72,6 @@ public class Object
         if (t <= 0f) FrameLoop.pendingDestroy.Add(obj);
         else FrameLoop.timedDestroy.Add((obj, Time.time + t));
     }
-    public static void DestroyImmediate(Object obj) => DestroyNow(obj);
 
     internal static void DestroyNow(Object obj)
     {
@@ -117,8 +115,6 @@ public class Object
     }
 }
 
-public enum HideFlags { None = 0, HideAndDontSave = 61 }
-
 public enum Space { World, Self }
 
 public class GameObject : Object
@@ -160,8 +156,6 @@ public class GameObject : Object
     }
 
     public static GameObject Find(string name) => all.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
-    public static GameObject FindWithTag(string tag) => all.FirstOrDefault(g => g && g.activeInHierarchy && g.tag == tag);
-    public static GameObject[] FindGameObjectsWithTag(string tag) => all.Where(g => g && g.activeInHierarchy && g.tag == tag).ToArray();
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
     public Component AddComponent(Type type)
@@ -194,9 +188,6 @@ public class GameObject : Object
     public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
     public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
     public Component GetComponent(string type) => components.FirstOrDefault(c => c && c.GetType().Name == type);
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-    public T[] GetComponents<T>() => components.Where(c => c && c is T).Cast<T>().ToArray();
-    public Component[] GetComponents(Type type) => components.Where(c => c && type.IsInstanceOfType(c)).ToArray();
     public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public Component GetComponentInChildren(Type type) => GetComponentsInChildren(type, false).FirstOrDefault();
@@ -224,12 +215,6 @@ public class GameObject : Object
             if (c != null && (includeInactive || t.gameObject.activeInHierarchy)) return c;
         }
         return default;
-    }
-    public T[] GetComponentsInParent<T>(bool includeInactive = false)
-    {
-        var found = new List<T>();
-        for (Transform t = _transform; t != null; t = t.parent) found.AddRange(t.gameObject.GetComponents<T>());
-        return found.ToArray();
     }
 
     internal void DestroyHierarchy()
@@ -328,15 +313,12 @@ public class Component : Object
     public bool CompareTag(string t) => gameObject.tag == t;
     public T GetComponent<T>() => gameObject.GetComponent<T>();
     public Component GetComponent(Type type) => gameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
     public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
     public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-    public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
 }
 
 public class Behaviour : Component
@@ -373,11 +355,6 @@ public class MonoBehaviour : Behaviour
     }
     public Coroutine StartCoroutine(string methodName) =>
         StartCoroutine((IEnumerator)GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null));
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-    public void StopCoroutine(IEnumerator routine)
-    {
-        foreach (Coroutine co in FrameLoop.coroutines.ToArray()) if (co.owner == this && co.Holds(routine)) co.Stop();
-    }
     public void StopAllCoroutines()
     {
         foreach (Coroutine co in FrameLoop.coroutines.ToArray()) if (co.owner == this) co.Stop();
@@ -411,8 +388,6 @@ public class Transform : Component, IEnumerable
         _parent.children.Insert(Mathf.Clamp(index, 0, _parent.children.Count), this);
     }
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t._parent) if (t == other) return true; return false; }
 
     public Transform Find(string path)
     {
@@ -431,8 +406,6 @@ public class Transform : Component, IEnumerable
         get => _parent == null ? localRotation : _parent.rotation * localRotation;
         set => localRotation = value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
     public Vector3 position
     {
         get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
@@ -447,8 +420,6 @@ public class Transform : Component, IEnumerable
         Vector3 s = lossyScale, d = p - position;
         return new Vector3(s.x != 0 ? d.x / s.x : 0, s.y != 0 ? d.y / s.y : 0, s.z != 0 ? d.z / s.z : 0);
     }
-    public void Translate(Vector3 translation) => position += translation;
-    public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
     public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
@@ -488,7 +459,6 @@ public class RectTransform : Transform
     public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
     public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
     public Vector2 anchoredPosition { get => localPosition; set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
-    public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
     public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
     public Vector2 offsetMin
     {
@@ -500,8 +470,6 @@ public class RectTransform : Transform
         get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
         set { Vector2 min = offsetMin; sizeDelta = value - min; anchoredPosition = min + Vector2.Scale(sizeDelta, pivot); }
     }
-    public void SetSizeWithCurrentAnchors(Axis axis, float size) =>
-        sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
     public void GetWorldCorners(Vector3[] fourCornersArray)
     {
         Rect r = rect;
@@ -519,7 +487,6 @@ public class RectTransform : Transform
             r.anchorMin = anchorMin; r.anchorMax = anchorMax; r.pivot = pivot; r.sizeDelta = sizeDelta;
         }
     }
-    public enum Axis { Horizontal, Vertical }
 }
 
 // Calls the lifecycle messages (Awake, OnEnable, Start, Update, ...) on MonoBehaviours by name.

@@ -1,6 +1,5 @@
 // Stand-in for the engine's player loop and runtime services: the frame loop with a fixed time step, coroutines
-// and their yield instructions, Time, Input (keys pressed by the host or a test), Debug, PlayerPrefs, Screen,
-// Application.
+// and their yield instructions, Time, Input (keys pressed by the host or a test), Debug, PlayerPrefs, Screen.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -92,7 +91,6 @@ public sealed class Coroutine : YieldInstruction
     internal bool done;
 
     internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; _stack.Push(routine); }
-    internal bool Holds(IEnumerator routine) => _stack.Contains(routine);
     internal bool WaitsForEndOfFrame => _wait is WaitForEndOfFrame;
 
     // A coroutine stopped before its end (StopCoroutine, its object destroyed or inactive) disposes its
@@ -147,7 +145,6 @@ public sealed class Coroutine : YieldInstruction
 public class YieldInstruction { }
 public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
 public sealed class WaitForEndOfFrame : YieldInstruction { }
-public sealed class WaitForFixedUpdate : YieldInstruction { }
 public abstract class CustomYieldInstruction : IEnumerator
 {
     public abstract bool keepWaiting { get; }
@@ -162,18 +159,6 @@ public class WaitForSecondsRealtime : CustomYieldInstruction
     public WaitForSecondsRealtime(float time) { waitTime = time; _until = Time.realtimeSinceStartup + time; }
     public override bool keepWaiting => Time.realtimeSinceStartup < _until - 1e-5f;
 }
-public sealed class WaitUntil : CustomYieldInstruction
-{
-    private readonly Func<bool> _predicate;
-    public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-    public override bool keepWaiting => !_predicate();
-}
-public sealed class WaitWhile : CustomYieldInstruction
-{
-    private readonly Func<bool> _predicate;
-    public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-    public override bool keepWaiting => _predicate();
-}
 
 public static class Time
 {
@@ -182,8 +167,6 @@ public static class Time
     public static float unscaledTime { get; internal set; }
     public static float unscaledDeltaTime { get; internal set; } = FrameLoop.FrameTime;
     public static float realtimeSinceStartup { get; internal set; }
-    public static float timeSinceLevelLoad => time;
-    public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; internal set; }
 }
@@ -195,12 +178,7 @@ public static class Input
     internal static void Press(KeyCode key) { Down.Add(key); Pressed.Add(key); }
     internal static void EndFrame() { Down.Clear(); Pressed.Clear(); }
     public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-    public static bool GetKey(KeyCode key) => Pressed.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => false;
-    public static bool anyKeyDown => Down.Count > 0;
     public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
-    public static bool GetMouseButton(int button) => Pressed.Contains(KeyCode.Mouse0 + button);
-    public static Vector3 mousePosition => Vector3.zero;
 }
 
 public enum KeyCode
@@ -234,9 +212,6 @@ public static class Debug
     public static void LogError(object message) => Write(LogType.Error, message);
     public static void LogError(object message, Object context) => Write(LogType.Error, message);
     public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-    public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-    public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-    public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
 }
 
 // Keeps its values in memory and in a plain text file (key, kind, value per line) in the current directory.
@@ -255,42 +230,23 @@ public static class PlayerPrefs
             {
                 string[] p = line.Split('\t');
                 if (p.Length < 3) continue;
-                _values[p[0]] = p[1] == "i" ? int.Parse(p[2], CultureInfo.InvariantCulture)
-                    : p[1] == "f" ? float.Parse(p[2], CultureInfo.InvariantCulture) : (object)p[2];
+                _values[p[0]] = p[1] == "i" ? int.Parse(p[2], CultureInfo.InvariantCulture) : (object)p[2];
             }
             return _values;
         }
     }
     public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
-    public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
     public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
     public static void SetInt(string key, int value) => Values[key] = value;
-    public static void SetFloat(string key, float value) => Values[key] = value;
     public static void SetString(string key, string value) => Values[key] = value;
-    public static bool HasKey(string key) => Values.ContainsKey(key);
     public static void DeleteKey(string key) => Values.Remove(key);
-    public static void DeleteAll() => Values.Clear();
     public static void Save() =>
-        File.WriteAllLines(FilePath, Values.Select(kv => kv.Key + "\t" + (kv.Value is int ? "i" : kv.Value is float ? "f" : "s") + "\t" +
+        File.WriteAllLines(FilePath, Values.Select(kv => kv.Key + "\t" + (kv.Value is int ? "i" : "s") + "\t" +
             Convert.ToString(kv.Value, CultureInfo.InvariantCulture)));
-    // Forgets the in-memory values so the next read loads the file again (a new start of the game).
-    public static void Reload() => _values = null;
 }
 
 public static class Screen
 {
     public static int width => 1920;
     public static int height => 1080;
-}
-
-public enum RuntimePlatform { WindowsPlayer = 2 }
-
-public static class Application
-{
-    public static bool isPlaying => true;
-    public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-    public static string dataPath => Directory.GetCurrentDirectory();
-    public static string persistentDataPath => Directory.GetCurrentDirectory();
-    public static string version => "1.0";
-    public static int targetFrameRate { get; set; } = 60;
 }
