@@ -10,7 +10,6 @@ public class JoinAndLeaveTests
     [Fact]
     public void JoysticksJoinUpToEightPlayersWhoAreLaidOutAndLeaveWhenPulled()
     {
-        Host.OpenBaseScene(coop: false); // solo first: the plug-in forgets extra slots of earlier scenes
         Host.OpenBaseScene();
         Host.PlugInJoysticks(8); // the 9th pad finds no free slot
         FrameLoop.Run(1f);

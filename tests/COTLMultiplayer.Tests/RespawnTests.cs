@@ -8,7 +8,6 @@ public class RespawnTests
     [Fact]
     public void WakingThePartyRespawnsALostExtraPlayerAwake()
     {
-        Host.OpenBaseScene(coop: false); // solo first: the plug-in forgets extra slots of earlier scenes
         Host.OpenBaseScene(FollowerLocation.Dungeon1_1);
         Host.PlugInJoysticks(4);
         FrameLoop.Run(3f);
@@ -31,7 +30,6 @@ public class RespawnTests
     [Fact]
     public void ANewRunRespawnsTheExtraPlayersOnceTheLambIsBack()
     {
-        Host.OpenBaseScene(coop: false); // solo first: the plug-in forgets extra slots of earlier scenes
         Host.OpenBaseScene(FollowerLocation.Dungeon1_1);
         Host.PlugInJoysticks(4);
         FrameLoop.Run(1f);
