@@ -471,8 +471,10 @@ namespace COTLMultiplayerExpansion
             // has already been taken.
             if (options == null) return true;
 
-            int nextSlot = PlayerFarming.playersCount;
-            if (nextSlot < 1) nextSlot = 1;
+            // The lowest slot from 1 up that no player holds; a slot handed to SpawnCoopPlayer counts as held.
+            HashSet<int> handedSlots = new HashSet<int>();
+            int LowestFreeSlot() { int slot = 1; while (handedSlots.Contains(slot) || PlayerFarming.players.Exists(p => p != null && p.playerID == slot)) slot++; return slot; }
+            int nextSlot = LowestFreeSlot();
             Plugin.Log.LogInfo($"ConfirmSpawnButtonPress: nextSlot={nextSlot}, players={PlayerFarming.playersCount}");
 
             EnforceKeyboardOwnership();
@@ -610,10 +612,9 @@ namespace COTLMultiplayerExpansion
                 }
             }
 
-            // The next slot is read again after removals, so new goats fill from the lowest count.
+            // The next slot is read again after removals, so new goats fill the lowest free slots.
             // It is never below 1, because slot 0 is the Lamb.
-            nextSlot = PlayerFarming.playersCount;
-            if (nextSlot < 1) nextSlot = 1;
+            nextSlot = LowestFreeSlot();
 
             for (int i = 0; i < options.Length && i < joysticks.Count; i++)
             {
@@ -663,7 +664,8 @@ namespace COTLMultiplayerExpansion
                     if (nextSlot >= 2) { _pendingSpawnSlots.Add(nextSlot); _pendingSpawnUseAnimation[nextSlot] = false; }
                     CoopManager.Instance.SpawnCoopPlayer(nextSlot, false, 0f);
                     CoopManager.CoopActive = true;
-                    nextSlot++;
+                    handedSlots.Add(nextSlot);
+                    nextSlot = LowestFreeSlot();
                 }
             }
 
