@@ -51,9 +51,12 @@ public class CameraFollowTarget : MonoBehaviour
         TargetCamera = null;
     }
 
+    // targetDistance is the distance the game sets (a conversation's close-up); outside a conversation the zoom
+    // worked out from the targets' spread widens it, and the camera moves there through distance.
     private void LateUpdate()
     {
         Vector3 focus;
+        float zoom = targetDistance;
         if (TargetCamera != null)
         {
             focus = TargetCamera.transform.position;
@@ -80,12 +83,12 @@ public class CameraFollowTarget : MonoBehaviour
             if (!IN_CONVERSATION)
             {
                 float spread = Mathf.Max(max.x - min.x, max.y - min.y);
-                targetDistance = Mathf.Lerp(MinZoom, MaxZoom, spread / ZoomLimiter);
+                zoom = Mathf.Max(targetDistance, Mathf.Lerp(MinZoom, MaxZoom, spread / ZoomLimiter));
             }
         }
         float step = SnappyMovement ? 1f : Time.deltaTime * 5f;
         CurrentOffset = Vector3.Lerp(CurrentOffset, offset, step);
-        distance = Mathf.Lerp(distance, targetDistance, step);
+        distance = Mathf.Lerp(distance, zoom, step);
         transform.position = focus + CurrentOffset + new Vector3(0f, 0f, -distance);
     }
 }
