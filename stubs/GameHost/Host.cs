@@ -1,12 +1,16 @@
 // The host example's part of the game and its mod loader: loads the two plug-ins through the loader stand-in,
-// initialises Rewired, opens a plain base scene (managers, camera, the Lamb as player 1) and plugs in joysticks.
+// initialises Rewired, opens a plain base scene (managers, camera, HUD, UI, the Lamb as player 1) or a dungeon (with its
+// room generator) and plugs in joysticks.
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
+using MMBiomeGeneration;
 using Rewired;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using src.UINavigator;
 
 public static class Host
 {
@@ -52,9 +56,35 @@ public static class Host
 
         new GameObject("Main Camera", typeof(Camera), typeof(CameraManager), typeof(CameraFollowTarget)) { tag = "MainCamera" };
         new GameObject("Managers", typeof(GameManager), typeof(CoopManager), typeof(AudioManager));
-        new GameObject("HUD", typeof(RectTransform), typeof(Canvas), typeof(HUD_Manager));
-        new GameObject("UI", typeof(RectTransform), typeof(Canvas), typeof(Lamb.UI.UIManager));
+        GameObject hud = new GameObject("HUD", typeof(RectTransform), typeof(Canvas), typeof(HUD_Manager));
+        new GameObject("UI", typeof(RectTransform), typeof(Canvas), typeof(Lamb.UI.UIManager), typeof(UINavigatorNew));
+        // A dungeon holds its room generator and biome effects, and the co-op HUD a trinket card for players 1 and 2.
+        if (GameManager.IsDungeon(location))
+        {
+            new GameObject("BiomeGenerator", typeof(BiomeGenerator), typeof(BiomeConstants));
+            HUD_ActiveTrinketsCoOp[] cards = new HUD_ActiveTrinketsCoOp[2];
+            for (int slot = 0; slot < cards.Length; slot++)
+            {
+                cards[slot] = new GameObject("Trinkets P" + (slot + 1), typeof(RectTransform), typeof(HUD_ActiveTrinketsCoOp)).GetComponent<HUD_ActiveTrinketsCoOp>();
+                cards[slot].transform.SetParent(hud.transform, false);
+            }
+            hud.GetComponent<HUD_Manager>().StartCoroutine(OwnTrinketCards(cards));
+        }
         FrameLoop.Step();
+    }
+
+    // Each trinket card is handed to its player once that player is there.
+    private static IEnumerator OwnTrinketCards(HUD_ActiveTrinketsCoOp[] cards)
+    {
+        while (true)
+        {
+            for (int slot = 0; slot < cards.Length; slot++)
+            {
+                if (cards[slot].playerFarming == null)
+                    cards[slot].playerFarming = PlayerFarming.players.Find(p => p != null && p.playerID == slot);
+            }
+            yield return null;
+        }
     }
 
     // Plugs in one joystick per extra player and runs a frame after each.

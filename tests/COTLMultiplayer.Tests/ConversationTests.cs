@@ -24,36 +24,36 @@ public class ConversationTests
         return conversation;
     }
 
-    // 3 players in the base: player 2 talks to a follower; the others keep moving, only player 2 advances.
+    // 3 players in the base: player 3 talks to a follower; the others keep moving, only player 3 advances.
     // In the temple a conversation left open for 20 s is force-closed.
     [Fact]
     public void ConversationDoesNotFreezeOthersAndOwnerAdvances()
     {
         Host.OpenBaseScene();
-        new GameObject("UI", typeof(UINavigatorNew));
         Host.PlugInJoysticks(2);
         int log = ManualLogSource.Lines.Count;
         var p = PlayerFarming.players.OrderBy(x => x.playerID).ToList();
         var npc = new GameObject("Follower", typeof(interaction_FollowerInteraction));
-        p[1].interactor.CurrentInteraction = npc.GetComponent<interaction_FollowerInteraction>();
-        Press(p[1], 9);
-        Object.FindObjectOfType<Lamb.UI.FollowerInteractionWheel.UIFollowerInteractionWheelOverlayController>().Hide(); // P2 picks "talk" on the wheel
+        p[2].interactor.CurrentInteraction = npc.GetComponent<interaction_FollowerInteraction>();
+        Press(p[2], 9);
+        Object.FindObjectOfType<Lamb.UI.FollowerInteractionWheel.UIFollowerInteractionWheelOverlayController>().Hide(); // P3 picks "talk" on the wheel
         Talk(npc, 2);
         FrameLoop.Run(1f);
 
-        Assert.Contains(ManualLogSource.Lines.Skip(log), l => l.EndsWith("[QoL] Opened non-blocking NPC conversation for player 2"));
+        Assert.Contains(ManualLogSource.Lines.Skip(log), l => l.EndsWith("[QoL] Opened non-blocking NPC conversation for player 3"));
         Assert.False(LetterBox.IsPlaying);
         Assert.NotEqual(StateMachine.State.InActive, p[0].state.CURRENT_STATE);
-        Vector3 before = p[2].transform.position;
-        p[2].rewiredPlayer.SetButton(1, true);
+        Vector3 before = p[1].transform.position;
+        p[1].rewiredPlayer.SetButton(1, true);
         FrameLoop.Run(0.25f);
-        p[2].rewiredPlayer.SetButton(1, false);
-        Assert.True(p[2].transform.position.x > before.x + 0.5f);
+        p[1].rewiredPlayer.SetButton(1, false);
+        Assert.True(p[1].transform.position.x > before.x + 0.5f);
 
+        Press(p[1], 64);
+        Assert.Same(p[2], UINavigatorNew.Instance.AllowInputOnlyFromPlayer);
         Press(p[2], 64);
-        Press(p[1], 64);
         Assert.True(MMConversation.isPlaying);
-        Press(p[1], 64);
+        Press(p[2], 64);
         Assert.False(MMConversation.isPlaying);
         Assert.Contains(ManualLogSource.Lines.Skip(log), l => l.EndsWith("[QoL] Closed non-blocking NPC conversation"));
         FrameLoop.Run(0.5f);

@@ -26,7 +26,7 @@ public class DoorVoteTests
     {
         Host.OpenBaseScene(FollowerLocation.Dungeon1_1);
         Host.PlugInJoysticks(2);
-        var biome = new GameObject("BiomeGenerator", typeof(BiomeGenerator)).GetComponent<BiomeGenerator>();
+        BiomeGenerator biome = BiomeGenerator.Instance;
         var door = new GameObject("Door", typeof(Door)) { tag = "North Door" }.GetComponent<Door>();
         door.ConnectionType = 3;
         PlayerFarming[] p = PlayerFarming.players.OrderBy(x => x.playerID).ToArray();

@@ -39,6 +39,16 @@ public class ExtraHudTests
         P(3).health.HP = P(4).health.HP = 2f;
         FrameLoop.Run(0.1f);
         Assert.Single(PlayerFarming.players, p => Alerting(p.hudHearts));
+
+        // The game tells both trinket cards of a player's trinket change; only that player's own card updates.
+        var cards = HUD_Manager.Instance.GetComponentsInChildren<HUD_ActiveTrinketsCoOp>(true);
+        Assert.Equal(new[] { P(1), P(2) }, cards.Select(c => c.playerFarming));
+        P(3).RunTrinkets.Add("Trinket");
+        foreach (var card in cards) card.OnTrinketsChanged(P(3));
+        P(2).RunTrinkets.Add("Trinket");
+        foreach (var card in cards) card.OnTrinketsChanged(P(2));
+        Assert.Equal(new[] { false, true }, cards.Select(c => c.CardPrefab.gameObject.activeSelf));
+        Assert.Equal("1", cards[1].CardPrefab.CardQuantity.text);
         Assert.DoesNotContain(Debug.Lines.Skip(start), l => l.StartsWith("[Unity Exception]"));
     }
 }

@@ -17,7 +17,7 @@ public class GlobalMenuPermissionTests
         PlayerPrefs.DeleteKey(P3Key);
         Host.OpenBaseScene();
         Host.PlugInJoysticks(2);
-        UIManager ui = new GameObject("UIManager", typeof(UIManager)).GetComponent<UIManager>();
+        UIManager ui = UIManager.Instance;
         PlayerFarming p3 = PlayerFarming.players.Single(p => p.playerID == 2);
         Assert.Null(ui.ShowPauseMenu(p3));
         Assert.Contains(ManualLogSource.Lines, l => l.EndsWith("[GlobalMenus] Blocked pause menu from P3; permission is OFF"));

@@ -23,7 +23,7 @@ public class PauseDifficultyAndCultNameTests
     {
         Host.OpenBaseScene();
         PlayerPrefs.DeleteKey("COTLMP.8PDifficulty");
-        UIManager ui = new GameObject("UIManager", typeof(UIManager)).GetComponent<UIManager>();
+        UIManager ui = UIManager.Instance;
         Transform[] buttons = Buttons(ui);
         Assert.Equal("COTLMP 8P Difficulty Button", buttons[1].name);
         TextMeshProUGUI label = buttons[1].GetComponentInChildren<TextMeshProUGUI>(true);

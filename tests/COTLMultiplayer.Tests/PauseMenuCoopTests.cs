@@ -46,7 +46,7 @@ public class PauseMenuCoopTests
         CoopManager.CoopActive = true;
         Joystick[] pads = ReInput.controllers.Joysticks.ToArray();
         foreach (Joystick pad in pads) ReInput.players.GetPlayer(0).controllers.AddController(pad, true);
-        UIManager ui = new GameObject("UIManager", typeof(UIManager)).GetComponent<UIManager>();
+        UIManager ui = UIManager.Instance;
         FrameLoop.Step();
 
         // Pads 2 and 4 move right.
