@@ -300,6 +300,14 @@ namespace COTLMultiplayerExpansion
             catch (Exception exception) { Plugin.Log.LogWarning("[MP8] Could not verify Rewired runtime player count: " + exception.Message); }
         }
 
+        // The lowest slot from first up that no player holds; a slot in handed (given out but not yet spawned) counts as held.
+        private static int LowestFreeSlot(int first, HashSet<int> handed = null)
+        {
+            int slot = first;
+            while ((handed != null && handed.Contains(slot)) || PlayerFarming.players.Exists(p => p != null && p.playerID == slot)) slot++;
+            return slot;
+        }
+
         private static void SetPrivateFieldIfPresent(object instance, string fieldName, object value)
         {
             if (instance == null) return;
@@ -350,8 +358,7 @@ namespace COTLMultiplayerExpansion
             }
 
             // The lowest slot no player holds; a pulled pad can leave a gap below the player count.
-            int newSlot = 0;
-            while (PlayerFarming.players.Exists(p => p != null && p.playerID == newSlot)) newSlot++;
+            int newSlot = LowestFreeSlot(0);
             Plugin.Log.LogInfo($"OnControllerConnected: auto-assigning to slot {newSlot}");
 
             // The pad is removed from every slot before it is added, so only one player owns it.
@@ -471,10 +478,9 @@ namespace COTLMultiplayerExpansion
             // has already been taken.
             if (options == null) return true;
 
-            // The lowest slot from 1 up that no player holds; a slot handed to SpawnCoopPlayer counts as held.
+            // Slots handed to SpawnCoopPlayer in this confirm count as held.
             HashSet<int> handedSlots = new HashSet<int>();
-            int LowestFreeSlot() { int slot = 1; while (handedSlots.Contains(slot) || PlayerFarming.players.Exists(p => p != null && p.playerID == slot)) slot++; return slot; }
-            int nextSlot = LowestFreeSlot();
+            int nextSlot = LowestFreeSlot(1, handedSlots);
             Plugin.Log.LogInfo($"ConfirmSpawnButtonPress: nextSlot={nextSlot}, players={PlayerFarming.playersCount}");
 
             EnforceKeyboardOwnership();
@@ -614,7 +620,7 @@ namespace COTLMultiplayerExpansion
 
             // The next slot is read again after removals, so new goats fill the lowest free slots.
             // It is never below 1, because slot 0 is the Lamb.
-            nextSlot = LowestFreeSlot();
+            nextSlot = LowestFreeSlot(1, handedSlots);
 
             for (int i = 0; i < options.Length && i < joysticks.Count; i++)
             {
@@ -665,7 +671,7 @@ namespace COTLMultiplayerExpansion
                     CoopManager.Instance.SpawnCoopPlayer(nextSlot, false, 0f);
                     CoopManager.CoopActive = true;
                     handedSlots.Add(nextSlot);
-                    nextSlot = LowestFreeSlot();
+                    nextSlot = LowestFreeSlot(1, handedSlots);
                 }
             }
 
