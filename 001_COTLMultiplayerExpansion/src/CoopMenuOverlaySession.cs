@@ -267,10 +267,11 @@ namespace COTLMultiplayerExpansion
                 return; // No hidden overlay behavior in solo sessions.
 
             CoopMenuOverlaySession session = menu.gameObject.GetComponent<CoopMenuOverlaySession>();
+            bool reattached = session != null;
             if (session == null)
                 session = menu.gameObject.AddComponent<CoopMenuOverlaySession>();
-            // A reattached component is reset in full, so a menu opened again starts as a new
-            // session.
+            // A reattached component is reset in full and its Start routine run again below, so a
+            // menu opened again starts as a new session.
             session._owner = ResolveOwner(owner);
             // The scale is kept between 0.24 and 1, so a menu is never made larger or shrunk to
             // nothing.
@@ -295,6 +296,8 @@ namespace COTLMultiplayerExpansion
                 session._ownerTag = null;
             }
             session.BindMenu(menu.GetComponent<UIMenuBase>());
+            if (reattached)
+                session.StartCoroutine(session.Start());
         }
 
         private float _lastDirectCancelAt = -100f;

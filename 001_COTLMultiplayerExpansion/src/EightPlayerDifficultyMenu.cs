@@ -28,11 +28,11 @@ internal static class EightPlayerDifficultyMenu
 
     public static void Attach(UIPauseMenuController pauseMenu)
     {
-        // The name check stops a second button being added when the same pause menu is attached
-        // more than once.
+        // Looking for the selector anywhere under the menu stops a second button being added when
+        // the same pause menu is attached more than once, wherever the co-op button sits.
         if (pauseMenu == null ||
             CoopButtonField == null ||
-            pauseMenu.transform.Find("COTLMP 8P Difficulty Button") != null)
+            pauseMenu.GetComponentInChildren<EightPlayerDifficultyButton>(true) != null)
         {
             return;
         }

@@ -586,7 +586,7 @@ public static partial class Patches
         return tex;
     }
 
-    // ── Minimal PNG loader (8-bit RGB/RGBA only) ─────
+    // ── Minimal PNG loader (8-bit RGB/RGBA only, not interlaced) ─────
 
     internal static Texture2D LoadPNG(string path)
     {
@@ -597,9 +597,10 @@ public static partial class Patches
         int height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
         int bitDepth = data[24];
         int colorType = data[25]; // 2=RGB, 6=RGBA
-        if (bitDepth != 8 || (colorType != 6 && colorType != 2))
+        int interlace = data[28]; // 0=none, 1=Adam7
+        if (bitDepth != 8 || (colorType != 6 && colorType != 2) || interlace != 0)
         {
-            Plugin.Log.LogWarning($"[MP] PNG {path} unsupported format colorType={colorType} bitDepth={bitDepth}");
+            Plugin.Log.LogWarning($"[MP] PNG {path} unsupported format colorType={colorType} bitDepth={bitDepth} interlace={interlace}");
             return null;
         }
 

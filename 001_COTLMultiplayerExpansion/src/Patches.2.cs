@@ -333,8 +333,7 @@ namespace COTLMultiplayerExpansion
         public static void OnControllerConnected(ControllerStatusChangedEventArgs args)
         {
             if (!CoopManager.CoopActive) return;
-            // Slots are filled in order, so the current player count is the next free slot, from 0
-            // to 7.
+            // With eight players every slot from 0 to 7 is taken.
             if (PlayerFarming.playersCount >= 8) return;
             // Connections that arrive during a spawn or removal are ignored rather than queued.
             if (CoopManager.Instance == null || CoopManager.Instance.IsSpawningOrRemovingPlayer) return;
@@ -362,9 +361,12 @@ namespace COTLMultiplayerExpansion
             Plugin.Log.LogInfo($"OnControllerConnected: auto-assigning to slot {newSlot}");
 
             // The pad is removed from every slot before it is added, so only one player owns it.
-            for (int i = 0; i < 8; i++) RewiredInputManager.GetPlayer(i).controllers.RemoveController(joystick);
+            // A slot that Rewired has no player for (a failed or partial expansion) is skipped, and
+            // no goat is spawned into one.
+            for (int i = 0; i < 8; i++) RewiredInputManager.GetPlayer(i)?.controllers.RemoveController(joystick);
 
             Player player = RewiredInputManager.GetPlayer(newSlot);
+            if (player == null) return;
             player.controllers.AddController(joystick, true);
             EnsureVJoyMapForPlayer(player, joystick, "OnControllerConnected");
             MarkDesiredExtraSlot(newSlot, true);

@@ -610,9 +610,12 @@ namespace COTLMultiplayerExpansion
                     Mathf.Clamp(screenPos.y, PADDING, Screen.height - PADDING),
                     0f
                 );
-                // The arrow points from the clamped widget position toward the real screen
-                // position.
-                arrow.up = arrow.transform.position - screenPos;
+                // The arrow sits on the clamped widget and points from it toward the real screen
+                // position, in the screen plane.
+                arrow.position = widget.transform.position;
+                Vector3 toTarget = screenPos - widget.transform.position;
+                toTarget.z = 0f;
+                arrow.up = toTarget;
 
                 // Distance-based scale: 50% at 30 units, 100% at 0 units
                 if (PlayerFarming.Instance != null)

@@ -121,7 +121,8 @@ public static partial class Patches
             return;
 
         // Running tweens are killed before the colour and scale are reset. Otherwise overlapping
-        // damage hits would fight over the same properties.
+        // damage hits would fight over the same properties. The colour tweens take their image as
+        // target, so Kill finds them.
         try { DOTween.Kill(icon.transform); } catch { }
         if (icon.isLambIcon)
         {
@@ -129,14 +130,14 @@ public static partial class Patches
             {
                 try { DOTween.Kill(icon.LambImage); } catch { }
                 icon.LambImage.color = Color.red;
-                DOTween.To(() => icon.LambImage.color, delegate (Color c) { icon.LambImage.color = c; }, Color.white, 0.5f);
+                DOTween.To(() => icon.LambImage.color, delegate (Color c) { icon.LambImage.color = c; }, Color.white, 0.5f).SetTarget(icon.LambImage);
             }
         }
         else if (icon.GoatImage != null)
         {
             try { DOTween.Kill(icon.GoatImage); } catch { }
             icon.GoatImage.color = Color.red;
-            DOTween.To(() => icon.GoatImage.color, delegate (Color c) { icon.GoatImage.color = c; }, Color.white, 0.5f);
+            DOTween.To(() => icon.GoatImage.color, delegate (Color c) { icon.GoatImage.color = c; }, Color.white, 0.5f).SetTarget(icon.GoatImage);
         }
 
         icon.transform.localScale = Vector3.one * 1.5f;
@@ -508,23 +509,24 @@ public static partial class Patches
 
     private static void QueueTempleExtraRelease(Interaction_TempleAltar altar, string reason)
     {
-        // The static flag lets only one release routine run at a time across all altars. It is set
-        // inside the routine, so it only takes effect once the coroutine starts.
-        if (altar == null || _templeExtraReleaseQueued || !HasExtraTemplePlayers()) return;
+        // The static deadline lets only one release routine run at a time across all altars. It is
+        // set inside the routine, so it only takes effect once the coroutine starts, and it runs
+        // out with the routine's waits, so a routine stopped with its altar blocks no later one.
+        if (altar == null || Time.realtimeSinceStartup < _templeExtraReleaseQueuedUntil || !HasExtraTemplePlayers()) return;
         try { altar.StartCoroutine(TempleExtraReleaseRoutine(reason)); }
         catch (Exception e) { Plugin.Log.LogWarning($"[MP] Failed to queue temple extra-player release: {e.Message}"); }
     }
 
     private static IEnumerator TempleExtraReleaseRoutine(string reason)
     {
-        _templeExtraReleaseQueued = true;
+        _templeExtraReleaseQueuedUntil = Time.realtimeSinceStartup + DelayedReviveRespawnInitialDelay + 0.45f;
         // Releases twice, once at staging and again after a 0.45 s settle, in case the altar flow
         // locks the extra players again. Real-time waits keep working when timeScale is 0.
         yield return new WaitForSecondsRealtime(DelayedReviveRespawnInitialDelay);
         ReleaseTempleExtraPlayers(reason + ".stage");
         yield return new WaitForSecondsRealtime(0.45f);
         ReleaseTempleExtraPlayers(reason + ".settle");
-        _templeExtraReleaseQueued = false;
+        _templeExtraReleaseQueuedUntil = 0f;
     }
 
     private static void QueueTempleCancelExitCheck(Interaction_TempleAltar altar, string reason)

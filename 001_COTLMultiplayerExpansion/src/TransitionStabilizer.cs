@@ -230,10 +230,9 @@ namespace COTLMultiplayerExpansion
             {
                 if (entry.Key != null) entry.Key.enabled = entry.Value;
             }
-            // The indicator is always turned back on, even when IndicatorWasActive recorded it as
-            // off.
+            // The indicator goes back to what IndicatorWasActive recorded at Hide.
             if (snapshot.Player != null && snapshot.Player.CoopIndicatorGoat != null)
-                snapshot.Player.CoopIndicatorGoat.SetActive(true);
+                snapshot.Player.CoopIndicatorGoat.SetActive(snapshot.IndicatorWasActive);
         }
 
         private static void RestorePhysicsAndState(HiddenPlayer snapshot)

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Reflection;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -49,6 +50,15 @@ public class ExtraHudTests
         foreach (var card in cards) card.OnTrinketsChanged(P(2));
         Assert.Equal(new[] { false, true }, cards.Select(c => c.CardPrefab.gameObject.activeSelf));
         Assert.Equal("1", cards[1].CardPrefab.CardQuantity.text);
+
+        // P3 far off screen: its arrow sits on its clamped widget and points toward P3.
+        P(3).transform.position = PlayerFarming.Instance.transform.position + new Vector3(200f, 0f, 0f);
+        FrameLoop.Step();
+        object Slot3(string field) => ((System.Array)AccessTools.Field(AccessTools.TypeByName("COTLMultiplayerExpansion.Patches"), field).GetValue(null)).GetValue(2);
+        Transform widget = ((Image)Slot3("_playerWidgets")).transform, arrow = (RectTransform)Slot3("_playerArrows");
+        Assert.Equal(Screen.width - 60f, widget.position.x);
+        Assert.Equal(widget.position, arrow.position);
+        Assert.True(arrow.up.x > 0.99f, "arrow.up " + arrow.up);
         Assert.DoesNotContain(Debug.Lines.Skip(start), l => l.StartsWith("[Unity Exception]"));
     }
 }

@@ -1,5 +1,6 @@
 using System.Linq;
 using Lamb.UI;
+using Lamb.UI.FollowerInteractionWheel;
 using UnityEngine;
 using Xunit;
 
@@ -26,6 +27,7 @@ public class PersonalMenuTests
         new GameObject("Follower", typeof(Follower)).AddComponent<interaction_FollowerInteraction>().OnInteract(P(2).state);
         FrameLoop.Run(0.5f);
         var minigame = Object.FindObjectOfType<UICookingMinigameOverlayController>();
+        var wheel = Object.FindObjectOfType<UIFollowerInteractionWheelOverlayController>();
 
         Assert.False(UIManager.Instance.MenusBlocked);
         Assert.Equal(new[] { StateMachine.State.Idle, StateMachine.State.InActive, StateMachine.State.InActive }, new[] { 1, 2, 3 }.Select(n => P(n).state.CURRENT_STATE));
@@ -40,5 +42,13 @@ public class PersonalMenuTests
         Assert.Contains(Debug.Lines, l => l.StartsWith("[Unity Log] Cooking minigame: P3"));
         Press(2, 94);
         Assert.All(PlayerFarming.players, p => Assert.False(p.state.LockStateChanges || p.state.CURRENT_STATE == StateMachine.State.InActive));
+
+        // The same wheel opened again keeps its session: the compact layout comes back and P2's cancel closes it.
+        wheel.Show(null, null, true, false, P(2));
+        FrameLoop.Run(0.5f);
+        Assert.Contains(Object.FindObjectsOfType<RectTransform>(), r => r.name == "COTLMP Menu Owner P2");
+        Press(2, 94);
+        Assert.False(wheel.gameObject.activeSelf);
+        Assert.False(P(2).state.LockStateChanges);
     }
 }

@@ -111,4 +111,10 @@ public static class TweenSettingsExtensions
         t.independentUpdate = isIndependentUpdate;
         return t;
     }
+
+    public static T SetTarget<T>(this T t, object target) where T : Tween
+    {
+        t.target = target;
+        return t;
+    }
 }
