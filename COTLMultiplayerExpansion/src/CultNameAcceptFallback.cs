@@ -38,10 +38,10 @@ namespace COTLMultiplayerExpansion
             {
                 // Confirm on Return only when the entered name holds a real character.
                 object input = NameInput?.GetValue(_menu);
-                PropertyInfo text = input?.GetType().GetProperty("text");
+                PropertyInfo textProperty = input?.GetType().GetProperty("text");
                 // Empty, whitespace-only, or non-string text is ignored, so Enter never confirms a
                 // blank name.
-                if (!string.IsNullOrWhiteSpace(text?.GetValue(input, null) as string))
+                if (!string.IsNullOrWhiteSpace(textProperty?.GetValue(input, null) as string))
                     Confirm.Invoke(_menu, null);
             }
             catch (Exception e) { Plugin.Log.LogWarning("[QoL] Cult-name Enter fallback failed: " + e.Message); }

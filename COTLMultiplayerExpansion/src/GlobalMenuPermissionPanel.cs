@@ -18,9 +18,9 @@ internal sealed class GlobalMenuPermissionPanel : MonoBehaviour
     /// Static, so permissions are shared across panel instances and are readable by
     /// CanOpenGlobalMenu without a panel.
     /// </summary>
-    private static readonly bool[] Allowed = new bool[8];
+    private static readonly bool[] Allowed = new bool[Plugin.MAX_PLAYERS];
     private static bool _loaded;
-    private readonly TextMeshProUGUI[] _labels = new TextMeshProUGUI[8];
+    private readonly TextMeshProUGUI[] _labels = new TextMeshProUGUI[Plugin.MAX_PLAYERS];
     private GameObject _panel;
     /// <summary>
     /// Throttles the blocked-menu log to once per second of unscaled time, so it keeps counting
@@ -79,7 +79,7 @@ internal sealed class GlobalMenuPermissionPanel : MonoBehaviour
         // exists, and keys are numbered 2-8 to match player labels.
         _loaded = true;
         Allowed[0] = true;
-        for (var slot = 1; slot < 8; slot++)
+        for (var slot = 1; slot < Plugin.MAX_PLAYERS; slot++)
         {
             Allowed[slot] = PlayerPrefs.GetInt(PlayerPrefsPrefix + (slot + 1), 0) == 1;
         }
@@ -98,7 +98,7 @@ internal sealed class GlobalMenuPermissionPanel : MonoBehaviour
             return;
         }
 
-        for (var slot = 1; slot < 8; slot++)
+        for (var slot = 1; slot < Plugin.MAX_PLAYERS; slot++)
         {
             // F1 + slot gives F2 for slot 1 through F8 for slot 7; F1 is skipped because slot 0
             // cannot be toggled.
@@ -129,12 +129,12 @@ internal sealed class GlobalMenuPermissionPanel : MonoBehaviour
         _panel.transform.SetParent(root, false);
         _panel.transform.SetAsLastSibling();
 
-        var panel = _panel.GetComponent<RectTransform>();
-        panel.anchorMin = new Vector2(1f, 1f);
-        panel.anchorMax = new Vector2(1f, 1f);
-        panel.pivot = new Vector2(1f, 1f);
-        panel.anchoredPosition = new Vector2(-32f, -72f);
-        panel.sizeDelta = new Vector2(350f, 330f);
+        var panelRect = _panel.GetComponent<RectTransform>();
+        panelRect.anchorMin = new Vector2(1f, 1f);
+        panelRect.anchorMax = new Vector2(1f, 1f);
+        panelRect.pivot = new Vector2(1f, 1f);
+        panelRect.anchoredPosition = new Vector2(-32f, -72f);
+        panelRect.sizeDelta = new Vector2(350f, 330f);
         var card = _panel.GetComponent<Image>();
         card.color = new Color(0.035f, 0.04f, 0.035f, 0.86f);
         card.raycastTarget = false;
@@ -144,7 +144,7 @@ internal sealed class GlobalMenuPermissionPanel : MonoBehaviour
         CreateLabel(_panel.transform, template, "Pause + inventory  |  Click or F2-F8",
             new Vector2(0f, -38f), new Vector2(330f, 25f), 15f, TextAlignmentOptions.Center);
 
-        for (var slot = 0; slot < 8; slot++)
+        for (var slot = 0; slot < Plugin.MAX_PLAYERS; slot++)
         {
             var capturedSlot = slot;
             var column = slot % 2;
@@ -254,7 +254,7 @@ internal sealed class GlobalMenuPermissionPanel : MonoBehaviour
     /// </summary>
     private void Toggle(int slot)
     {
-        if (slot <= 0 || slot >= 8)
+        if (slot <= 0 || slot >= Plugin.MAX_PLAYERS)
         {
             return;
         }

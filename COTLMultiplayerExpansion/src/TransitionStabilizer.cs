@@ -180,7 +180,7 @@ namespace COTLMultiplayerExpansion
         internal static void BlockDeniedInitiator(int playerSlot)
         {
             // Only slots 0 to 7 are accepted; other values are ignored without a cooldown.
-            if (playerSlot < 0 || playerSlot >= 8) return;
+            if (playerSlot < 0 || playerSlot >= Plugin.MAX_PLAYERS) return;
             // Unscaled time keeps the 15-second lockout running while the game is paused or
             // slowed. A new DENY resets the deadline, it does not add to it. Example: DENY at
             // 100.0 blocks until 115.0.
