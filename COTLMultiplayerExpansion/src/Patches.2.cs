@@ -84,8 +84,8 @@ namespace COTLMultiplayerExpansion
                 }
                 // Not every interaction type declares this field. It is cleared only when it
                 // exists and is a bool.
-                FieldInfo require = __instance.GetType().GetField("RequireUseOthersFirst", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                if (require != null && require.FieldType == typeof(bool)) require.SetValue(__instance, false);
+                FieldInfo requireUseOthersFirstField = __instance.GetType().GetField("RequireUseOthersFirst", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                if (requireUseOthersFirstField != null && requireUseOthersFirstField.FieldType == typeof(bool)) requireUseOthersFirstField.SetValue(__instance, false);
             }
         }
 
@@ -98,10 +98,10 @@ namespace COTLMultiplayerExpansion
             if (__instance == null || _interactionPlayerFarmingField == null) return;
             // If no player is resolved, the existing player field on the interaction is left
             // unchanged.
-            PlayerFarming collector = ResolvePlayerFromStateMachine(state);
-            if (collector != null)
+            PlayerFarming interactingPlayer = ResolvePlayerFromStateMachine(state);
+            if (interactingPlayer != null)
             {
-                _interactionPlayerFarmingField.SetValue(__instance, collector);
+                _interactionPlayerFarmingField.SetValue(__instance, interactingPlayer);
             }
         }
 
@@ -320,13 +320,13 @@ namespace COTLMultiplayerExpansion
             GameObject[] gameObjects = CoopManager.AllPlayerGameObjects;
             // Existing entries are kept at their indexes and new slots start as null. Arrays of
             // eight or more are left alone.
-            if (gameObjects.Length < 8)
+            if (gameObjects.Length < Plugin.MAX_PLAYERS)
             {
-                GameObject[] expanded = new GameObject[8];
+                GameObject[] expanded = new GameObject[Plugin.MAX_PLAYERS];
                 for (int i = 0; i < gameObjects.Length; i++) expanded[i] = gameObjects[i];
                 typeof(CoopManager).GetField(nameof(CoopManager.AllPlayerGameObjects), BindingFlags.Public | BindingFlags.Static)
                     .SetValue(null, expanded);
-                Plugin.Log.LogInfo($"AllPlayerGameObjects expanded to {8}");
+                Plugin.Log.LogInfo($"AllPlayerGameObjects expanded to {Plugin.MAX_PLAYERS}");
             }
         }
 
@@ -334,7 +334,7 @@ namespace COTLMultiplayerExpansion
         {
             if (!CoopManager.CoopActive) return;
             // With eight players every slot from 0 to 7 is taken.
-            if (PlayerFarming.playersCount >= 8) return;
+            if (PlayerFarming.playersCount >= Plugin.MAX_PLAYERS) return;
             // Connections that arrive during a spawn or removal are ignored rather than queued.
             if (CoopManager.Instance == null || CoopManager.Instance.IsSpawningOrRemovingPlayer) return;
 
@@ -346,7 +346,7 @@ namespace COTLMultiplayerExpansion
             if (joystick == null) return;
 
             // A pad that already belongs to any slot is never assigned a second one.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Plugin.MAX_PLAYERS; i++)
             {
                 Player existingPlayer = RewiredInputManager.GetPlayer(i);
                 if (existingPlayer != null && existingPlayer.controllers.ContainsController(joystick))
@@ -363,7 +363,7 @@ namespace COTLMultiplayerExpansion
             // The pad is removed from every slot before it is added, so only one player owns it.
             // A slot that Rewired has no player for (a failed or partial expansion) is skipped, and
             // no goat is spawned into one.
-            for (int i = 0; i < 8; i++) RewiredInputManager.GetPlayer(i)?.controllers.RemoveController(joystick);
+            for (int i = 0; i < Plugin.MAX_PLAYERS; i++) RewiredInputManager.GetPlayer(i)?.controllers.RemoveController(joystick);
 
             Player player = RewiredInputManager.GetPlayer(newSlot);
             if (player == null) return;
@@ -384,7 +384,7 @@ namespace COTLMultiplayerExpansion
 
         public static bool AddPlayerFromMenu()
         {
-            if (PlayerFarming.playersCount < 8)
+            if (PlayerFarming.playersCount < Plugin.MAX_PLAYERS)
             {
                 Plugin.Log.LogInfo($"AddPlayerFromMenu: players={PlayerFarming.playersCount}, opening assign menu");
                 var menu = UIManager.Instance.ShowCoopAssignMenu();
@@ -402,7 +402,7 @@ namespace COTLMultiplayerExpansion
             Plugin.Log.LogInfo($"OnCoopButtonPressed: players={PlayerFarming.playersCount}, coopActive={CoopManager.CoopActive}");
             // Below eight players the button adds a player. At eight it removes one if co-op is
             // active, and otherwise vanilla handles it.
-            if (PlayerFarming.playersCount < 8)
+            if (PlayerFarming.playersCount < Plugin.MAX_PLAYERS)
             {
                 __instance.Hide(true);
                 CoopManager.AddPlayerFromMenu();
@@ -433,13 +433,13 @@ namespace COTLMultiplayerExpansion
             if (text == null || coopBtn == null || denied) return;
 
             int players = PlayerFarming.playersCount;
-            if (players < 8)
+            if (players < Plugin.MAX_PLAYERS)
             {
-                text.text = $"Add Player ({players}/{8})";
+                text.text = $"Add Player ({players}/{Plugin.MAX_PLAYERS})";
             }
             else
             {
-                text.text = $"Remove Player ({players}/{8})";
+                text.text = $"Remove Player ({players}/{Plugin.MAX_PLAYERS})";
             }
             coopBtn.Interactable = true;
         }
@@ -504,27 +504,27 @@ namespace COTLMultiplayerExpansion
                     if (joystick == null) continue;
 
                     // Only slots 1 to 7 are searched. Slot 0 belongs to the Lamb.
-                    for (int playerId = 1; playerId < 8; playerId++)
+                    for (int playerId = 1; playerId < Plugin.MAX_PLAYERS; playerId++)
                     {
                         Player player = RewiredInputManager.GetPlayer(playerId);
                         if (player.controllers.ContainsController(joystick))
                         {
-                            PlayerFarming target2 = null;
+                            PlayerFarming goatToRemove = null;
                             foreach (var pf in PlayerFarming.players)
                             {
                                 if (!pf.isLamb && pf.playerID == playerId && pf.gameObject.activeSelf)
                                 {
-                                    target2 = pf;
+                                    goatToRemove = pf;
                                     break;
                                 }
                             }
                             // A slot that holds the pad but has no active goat is skipped, and the
                             // search moves on to later slots.
-                            if (target2 == null) continue;
+                            if (goatToRemove == null) continue;
 
                             Plugin.Log.LogInfo($"Joystick [{i}] moved to Lamb side — removing goat slot {playerId} (dropout)");
 
-                            int removeSlotId = target2.playerID;
+                            int removeSlotId = goatToRemove.playerID;
                             MarkDesiredExtraSlot(removeSlotId, false);
                             // Per-slot caches are cleared before the removal, so a later spawn in
                             // the same slot starts fresh.
@@ -542,7 +542,7 @@ namespace COTLMultiplayerExpansion
                             CoopManager.AddtionalUser = null;
                             UnhookVanillaCoopDelegates();
 
-                            CoopManager.Instance.RemoveCoopPlayer(target2, true, false, true);
+                            CoopManager.Instance.RemoveCoopPlayer(goatToRemove, true, false, true);
 
                             if (_extraHeartBars.TryGetValue(removeSlotId, out UnityEngine.GameObject extraBar) && extraBar != null)
                             {
@@ -594,7 +594,7 @@ namespace COTLMultiplayerExpansion
                     }
 
                     bool stillAssigned = false;
-                    for (int playerId = 1; playerId < 8; playerId++)
+                    for (int playerId = 1; playerId < Plugin.MAX_PLAYERS; playerId++)
                     {
                         if (RewiredInputManager.GetPlayer(playerId).controllers.ContainsController(joystick))
                         {
@@ -607,7 +607,7 @@ namespace COTLMultiplayerExpansion
                     // applies to a pad that never had a goat.
                     if (!stillAssigned)
                     {
-                        for (int playerId = 1; playerId < 8; playerId++)
+                        for (int playerId = 1; playerId < Plugin.MAX_PLAYERS; playerId++)
                         {
                             RewiredInputManager.GetPlayer(playerId).controllers.RemoveController(joystick);
                         }
@@ -628,7 +628,7 @@ namespace COTLMultiplayerExpansion
             {
                 // New goats stop at eight players. Any remaining selections are left without
                 // spawning.
-                if (nextSlot >= 8) break;
+                if (nextSlot >= Plugin.MAX_PLAYERS) break;
 
                 CoopAssignInputOption option = options[i];
                 if (option == null || !option.gameObject.activeSelf) continue;
@@ -640,7 +640,7 @@ namespace COTLMultiplayerExpansion
                     if (joystick == null) continue;
 
                     bool alreadyActive = false;
-                    for (int playerId = 1; playerId < 8; playerId++)
+                    for (int playerId = 1; playerId < Plugin.MAX_PLAYERS; playerId++)
                     {
                         if (RewiredInputManager.GetPlayer(playerId).controllers.ContainsController(joystick))
                         {
@@ -660,7 +660,7 @@ namespace COTLMultiplayerExpansion
                     if (alreadyActive) continue;
 
                     // The pad is taken off slot 0 as well, so the Lamb no longer hears it.
-                    for (int playerId = 0; playerId < 8; playerId++) RewiredInputManager.GetPlayer(playerId).controllers.RemoveController(joystick);
+                    for (int playerId = 0; playerId < Plugin.MAX_PLAYERS; playerId++) RewiredInputManager.GetPlayer(playerId).controllers.RemoveController(joystick);
                     Player player = RewiredInputManager.GetPlayer(nextSlot);
                     player.controllers.AddController(joystick, true);
                     EnsureVJoyMapForPlayer(player, joystick, "ConfirmSpawnButtonPress");
@@ -691,10 +691,10 @@ namespace COTLMultiplayerExpansion
                 // The shared selection array is grown to eight entries. Existing values are kept
                 // and new entries start at 0.
                 if (UICoopAssignController.displayedConnectedGamepadsPreviousSelection == null
-                    || UICoopAssignController.displayedConnectedGamepadsPreviousSelection.Length < 8)
+                    || UICoopAssignController.displayedConnectedGamepadsPreviousSelection.Length < Plugin.MAX_PLAYERS)
                 {
                     int[] oldSelections = UICoopAssignController.displayedConnectedGamepadsPreviousSelection;
-                    int[] expandedSelections = new int[8];
+                    int[] expandedSelections = new int[Plugin.MAX_PLAYERS];
                     if (oldSelections != null) Array.Copy(oldSelections, expandedSelections, Math.Min(oldSelections.Length, expandedSelections.Length));
                     UICoopAssignController.displayedConnectedGamepadsPreviousSelection = expandedSelections;
                 }
@@ -702,7 +702,7 @@ namespace COTLMultiplayerExpansion
                 CoopAssignInputOption[] current = __instance.displayedConnectedGamepads;
                 // The option list is grown only once: a list that is empty or already has eight or
                 // more entries is left alone.
-                if (current == null || current.Length == 0 || current.Length >= 8) return;
+                if (current == null || current.Length == 0 || current.Length >= Plugin.MAX_PLAYERS) return;
 
                 // The last existing option is cloned. New options start hidden and are placed
                 // right after it, in order.
@@ -713,9 +713,9 @@ namespace COTLMultiplayerExpansion
                     return;
                 }
 
-                CoopAssignInputOption[] expanded = new CoopAssignInputOption[8];
+                CoopAssignInputOption[] expanded = new CoopAssignInputOption[Plugin.MAX_PLAYERS];
                 Array.Copy(current, expanded, current.Length);
-                for (int i = current.Length; i < 8; i++)
+                for (int i = current.Length; i < Plugin.MAX_PLAYERS; i++)
                 {
                     CoopAssignInputOption option = UnityEngine.Object.Instantiate(template, template.transform.parent);
                     option.gameObject.name = $"Gamepad {i + 1} (COTLMP 8P)";

@@ -125,7 +125,7 @@ namespace COTLMultiplayerExpansion
 
                 // At most eight joystick rows.
                 controllerEntryCount = Math.Min(displayedConnectedGamepads.Length,
-                    Math.Min(8, joysticks.Count));
+                    Math.Min(Plugin.MAX_PLAYERS, joysticks.Count));
 
                 // Logged once per session; with ten joysticks and eight rows this reports "first 8
                 // of 10", and joysticks nine and ten cannot be assigned from this menu.
@@ -283,8 +283,7 @@ namespace COTLMultiplayerExpansion
             if (gpField == null || kbField == null) return;
 
             var gpOptions = gpField.GetValue(__instance) as CoopAssignInputOption[];
-            var kbObj = kbField.GetValue(__instance);
-            var kbOption = kbObj is CoopAssignInputOption ? (CoopAssignInputOption)kbObj : null;
+            var kbOption = kbField.GetValue(__instance) as CoopAssignInputOption;
 
             if (gpOptions == null) return;
 
@@ -304,13 +303,13 @@ namespace COTLMultiplayerExpansion
             }
 
             List<Joystick> joysticks = new List<Joystick>(ReInput.controllers.Joysticks);
-            for (int i = 0; i < gpOptions.Length && i < joysticks.Count && i < 8; i++)
+            for (int i = 0; i < gpOptions.Length && i < joysticks.Count && i < Plugin.MAX_PLAYERS; i++)
             {
                 Joystick joy = joysticks[i];
                 // Find which player slot this joystick belongs to
                 int ownerSlot = -1;
                 // Slots 0 through 7 are searched in order, and the first owner found wins.
-                for (int ps = 0; ps < 8; ps++)
+                for (int ps = 0; ps < Plugin.MAX_PLAYERS; ps++)
                 {
                     Player p = RewiredInputManager.GetPlayer(ps);
                     if (p != null && p.controllers.ContainsController(joy))
@@ -384,7 +383,7 @@ namespace COTLMultiplayerExpansion
                     int candidateSlot = candidate.playerID;
                     // Automatic removal only touches slots 1 through 7 that no longer own any
                     // joystick; slot 0 and out-of-range ids are never taken automatically.
-                    if (candidateSlot > 0 && candidateSlot < 8 && !SlotHasJoystick(candidateSlot))
+                    if (candidateSlot > 0 && candidateSlot < Plugin.MAX_PLAYERS && !SlotHasJoystick(candidateSlot))
                     {
                         fp = candidate;
                         break;
@@ -479,8 +478,8 @@ namespace COTLMultiplayerExpansion
 
                 if (!manualRemove)
                 {
-                    _autoRemoveSuppressedUntil = Time.unscaledTime + 8f;
-                    Plugin.Log.LogInfo($"Auto remove cooldown armed for {8f:0.0}s");
+                    _autoRemoveSuppressedUntil = Time.unscaledTime + AutoRemoveSuppressSeconds;
+                    Plugin.Log.LogInfo($"Auto remove cooldown armed for {AutoRemoveSuppressSeconds:0.0}s");
                 }
 
                 GameManager.GetInstance().WaitForSeconds(2f, () =>
@@ -501,11 +500,11 @@ namespace COTLMultiplayerExpansion
                 || __instance.Spine == null) return;
             int slot = __instance.playerID;
             // Resolve the slot from AllPlayerGameObjects when playerID is out of range
-            if (slot < 2 || slot >= 8)
+            if (slot < 2 || slot >= Plugin.MAX_PLAYERS)
             {
                 // Resolving the slot by matching AllPlayerGameObjects only helps when playerID is
                 // above 7, since smaller ids have already returned.
-                for (int s = 2; s < 8; s++)
+                for (int s = 2; s < Plugin.MAX_PLAYERS; s++)
                 {
                     if (CoopManager.AllPlayerGameObjects != null && s < CoopManager.AllPlayerGameObjects.Length
                         && CoopManager.AllPlayerGameObjects[s] == __instance.gameObject)
@@ -515,7 +514,7 @@ namespace COTLMultiplayerExpansion
                     }
                 }
             }
-            if (slot < 2 || slot >= 8) return;
+            if (slot < 2 || slot >= Plugin.MAX_PLAYERS) return;
             // If this spawn is going through PlayNewAnimation, keep it visible.
             bool animated = false;
             _pendingSpawnUseAnimation.TryGetValue(slot, out animated);
@@ -537,7 +536,7 @@ namespace COTLMultiplayerExpansion
         public static void SpawnCoopPlayer_Postfix(int slot)
         {
             // Place every newly spawned co-op player in formation around player 1.
-            if (slot >= 1 && slot < 8 && CoopManager.Instance != null)
+            if (slot >= 1 && slot < Plugin.MAX_PLAYERS && CoopManager.Instance != null)
                 CoopManager.Instance.StartCoroutine(PlaceSpawnedPlayerInFormation(slot));
 
             // Slot 1 is handled by the game itself, so only its pending markers are cleared; extra
@@ -623,7 +622,7 @@ namespace COTLMultiplayerExpansion
 
             // Extra players fill slots 2 upward without gaps, capped at slot 7. For example, count
             // 3 gives slots 2, 3 and 4, whatever slots those players held before.
-            for (int slot = 2; slot < 2 + count && slot < 8; slot++)
+            for (int slot = 2; slot < 2 + count && slot < Plugin.MAX_PLAYERS; slot++)
             {
                 if (_pendingSpawnSlots.Contains(slot))
                 {
