@@ -472,12 +472,12 @@ namespace COTLMultiplayerExpansion
             float targetHealth = Mathf.Max(2f, referenceHealth);
             try
             {
-                PlayerFarming lamb = FindActivePlayerBySlot(1);
-                if (lamb != null && lamb.health != null)
+                PlayerFarming slotOnePlayer = FindActivePlayerBySlot(1);
+                if (slotOnePlayer != null && slotOnePlayer.health != null)
                 {
-                    float lambHealth = lamb.health.CurrentHP;
-                    if (lambHealth > targetHealth)
-                        targetHealth = lambHealth;
+                    float slotOneHealth = slotOnePlayer.health.CurrentHP;
+                    if (slotOneHealth > targetHealth)
+                        targetHealth = slotOneHealth;
                 }
             }
             catch
@@ -542,7 +542,7 @@ namespace COTLMultiplayerExpansion
         private static void QueuePostReviveHardReset(PlayerFarming player, string reason)
         {
             // Only slots 1 to 7 are tracked; the Lamb and slot 0 are never hard-reset here.
-            if (player == null || player.isLamb || player.playerID < 1 || player.playerID >= 8 || CoopManager.Instance == null)
+            if (player == null || player.isLamb || player.playerID < 1 || player.playerID >= Plugin.MAX_PLAYERS || CoopManager.Instance == null)
                 return;
 
             int slot = player.playerID;
@@ -573,10 +573,10 @@ namespace COTLMultiplayerExpansion
 
         private static void ArmPostReviveRaceGuard(int slot)
         {
-            if (slot < 1 || slot >= 8)
+            if (slot < 1 || slot >= Plugin.MAX_PLAYERS)
                 return;
 
-            float until = Time.unscaledTime + 4f;
+            float until = Time.unscaledTime + PostReviveRaceGuardSeconds;
             float existingUntil;
             // The guard end only ever moves later: a second arm within the window keeps whichever
             // deadline is further out. When no entry exists, existingUntil is 0, so the new value
@@ -649,7 +649,7 @@ namespace COTLMultiplayerExpansion
                 return;
 
             float now = Time.unscaledTime;
-            for (int slot = 1; slot < 8; slot++)
+            for (int slot = 1; slot < Plugin.MAX_PLAYERS; slot++)
             {
                 float guardUntil;
                 if (!_postReviveRaceGuardUntil.TryGetValue(slot, out guardUntil))

@@ -22,10 +22,10 @@ namespace COTLMultiplayerExpansion
         {
             if (player == null) return;
             bool explicitPostRevive = !string.IsNullOrEmpty(reason) && reason.IndexOf("PostRevive:", StringComparison.Ordinal) >= 0;
-            bool stateWasIdle = false;
+            bool needsIdleReset = false;
             bool wasKnockedOut = false;
             bool hadPendingRevive = false;
-            try { if (player.state != null) stateWasIdle = ShouldForceIdleForSpawnUnlock(player.state.CURRENT_STATE); } catch { }
+            try { if (player.state != null) needsIdleReset = ShouldForceIdleForSpawnUnlock(player.state.CURRENT_STATE); } catch { }
             try { wasKnockedOut = player.IsKnockedOut; } catch { }
             try
             {
@@ -82,7 +82,7 @@ namespace COTLMultiplayerExpansion
                     // Movement animations are reset only when the player was actually down,
                     // idle-locked or in a post-revive pass; resetting on every soft tick would
                     // interrupt normal movement.
-                    if (stateWasIdle || wasKnockedOut || hadPendingRevive || explicitPostRevive)
+                    if (needsIdleReset || wasKnockedOut || hadPendingRevive || explicitPostRevive)
                     {
                         player.playerController.ResetSpecificMovementAnimations();
                     }
@@ -100,7 +100,7 @@ namespace COTLMultiplayerExpansion
                     // Dead or GhostAppear with positive health during a post-revive pass is
                     // treated as a stale down state, not a real death.
                     bool isFalseDownState = curState == StateMachine.State.Dead || curState == StateMachine.State.GhostAppear;
-                    if (stateWasIdle || (explicitPostRevive && isFalseDownState)) player.state.CURRENT_STATE = StateMachine.State.Idle;
+                    if (needsIdleReset || (explicitPostRevive && isFalseDownState)) player.state.CURRENT_STATE = StateMachine.State.Idle;
                 }
             }
             catch { }
@@ -435,7 +435,7 @@ namespace COTLMultiplayerExpansion
                 float ppu    = orig != null ? orig.pixelsPerUnit : 100f;
                 // The sprite's pixels-per-unit is 12% of the original's, so a 100 ppu original
                 // gives 12 ppu and the badge draws about 8.3 times larger.
-                float haloScale = ppu * 0.12f;
+                float badgePpu = ppu * 0.12f;
 
                 string dllDir  = System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
                 string pngPath = System.IO.Path.Combine(dllDir, num + ".png");
@@ -467,7 +467,7 @@ namespace COTLMultiplayerExpansion
                     tex,
                     new Rect(0f, 0f, tex.width, tex.height),
                     new Vector2(0.5f, 0.5f),
-                    haloScale);
+                    badgePpu);
                 // Cached per slot so the texture is only built or loaded once.
                 _cachedSprites[slot] = newSprite;
             }
@@ -552,8 +552,8 @@ namespace COTLMultiplayerExpansion
             // all.
             if (p2f == null || p2af == null) return;
 
-            var p2  = p2f.GetValue(__instance);  var p2w = (Image)(p2 is Image ? p2 : null);
-            var p2a = p2af.GetValue(__instance); var p2arrow = (RectTransform)(p2a is RectTransform ? p2a : null);
+            var p2  = p2f.GetValue(__instance);  var p2w = p2 as Image;
+            var p2a = p2af.GetValue(__instance); var p2arrow = p2a as RectTransform;
 
             if (p2w == null || p2arrow == null) return;
 
@@ -562,7 +562,7 @@ namespace COTLMultiplayerExpansion
             p2w.gameObject.SetActive(false);
 
             // Slots 1 to 7 map to playerID; slot 0 is the main player and has no widget.
-            for (int i = 1; i < 8; i++)
+            for (int i = 1; i < Plugin.MAX_PLAYERS; i++)
             {
                 if (_playerWidgets[i] == null)
                 {
@@ -634,30 +634,30 @@ namespace COTLMultiplayerExpansion
         // ------------------------------------------------------------------ //
         static void UnhookVanillaCoopDelegates()
         {
-            var pucChanged = typeof(CoopManager).GetMethod("OnPlayerUserChanged",
+            var userChangedMethod = typeof(CoopManager).GetMethod("OnPlayerUserChanged",
                 BindingFlags.Static | BindingFlags.NonPublic);
-            if (pucChanged != null)
+            if (userChangedMethod != null)
             {
                 // The final argument false makes CreateDelegate return null rather than throw if
                 // the signature does not match.
-                var pucDel = Delegate.CreateDelegate(typeof(Unify.UserHelper.PlayerUserChangedDelegate),
-                                                    pucChanged, false)
+                var userChangedDelegate = Delegate.CreateDelegate(typeof(Unify.UserHelper.PlayerUserChangedDelegate),
+                                                    userChangedMethod, false)
                             as Unify.UserHelper.PlayerUserChangedDelegate;
                 // Removing needs an equal delegate; a static method delegate built from the same
                 // method compares equal to the one added.
-                if (pucDel != null)
-                    Unify.UserHelper.OnPlayerUserChanged -= pucDel;
+                if (userChangedDelegate != null)
+                    Unify.UserHelper.OnPlayerUserChanged -= userChangedDelegate;
             }
 
-            var gpActive = typeof(CoopManager).GetMethod("OnPlayerGamePadChanged",
+            var gamePadChangedMethod = typeof(CoopManager).GetMethod("OnPlayerGamePadChanged",
                 BindingFlags.Static | BindingFlags.NonPublic);
-            if (gpActive != null)
+            if (gamePadChangedMethod != null)
             {
-                var gpDel = Delegate.CreateDelegate(typeof(Unify.UserHelper.PlayerGamePadChangedDelegate),
-                                                   gpActive, false)
+                var gamePadChangedDelegate = Delegate.CreateDelegate(typeof(Unify.UserHelper.PlayerGamePadChangedDelegate),
+                                                   gamePadChangedMethod, false)
                             as Unify.UserHelper.PlayerGamePadChangedDelegate;
-                if (gpDel != null)
-                    Unify.UserHelper.OnPlayerGamePadChanged -= gpDel;
+                if (gamePadChangedDelegate != null)
+                    Unify.UserHelper.OnPlayerGamePadChanged -= gamePadChangedDelegate;
             }
         }
 
@@ -694,7 +694,7 @@ namespace COTLMultiplayerExpansion
         private static void MarkDesiredExtraSlot(int slot, bool desired)
         {
             // Only slots 2 to 7 are tracked; slots 0 and 1 are handled by the vanilla co-op logic.
-            if (slot < 2 || slot >= 8) return;
+            if (slot < 2 || slot >= Plugin.MAX_PLAYERS) return;
             if (desired) _desiredExtraSlots.Add(slot);
             else _desiredExtraSlots.Remove(slot);
         }

@@ -27,14 +27,14 @@ public static partial class Patches
     {
         // Only extra slots 2 to 7 can be pending. Anything else is discarded before timing starts.
         if (_pendingSpawnSlots.Count > 0)
-            _pendingSpawnSlots.RemoveWhere(slot => slot < 2 || slot >= 8);
+            _pendingSpawnSlots.RemoveWhere(slot => slot < 2 || slot >= Plugin.MAX_PLAYERS);
 
         if (_pendingSpawnUseAnimation.Count > 0)
         {
             List<int> staleAnimKeys = null;
             foreach (var key in _pendingSpawnUseAnimation.Keys)
             {
-                if (key < 2 || key >= 8)
+                if (key < 2 || key >= Plugin.MAX_PLAYERS)
                 {
                     if (staleAnimKeys == null)
                         staleAnimKeys = new List<int>();
@@ -181,8 +181,8 @@ public static partial class Patches
         if (maps == null)
             return false;
 
-        bool navigateAction = false;
-        bool primaryGameplayAction = false;
+        bool horizontalMoveAction = false;
+        bool verticalMoveAction = false;
         for (int i = 0; i < maps.Count; i++)
         {
             ControllerMap map = maps[i];
@@ -194,12 +194,12 @@ public static partial class Patches
             {
                 if (binding == null)
                     continue;
-                navigateAction |= binding.actionId == 1;
-                primaryGameplayAction |= binding.actionId == 0;
+                horizontalMoveAction |= binding.actionId == 1;
+                verticalMoveAction |= binding.actionId == 0;
             }
         }
 
-        return navigateAction && primaryGameplayAction;
+        return horizontalMoveAction && verticalMoveAction;
     }
 
     private static ControllerMap GetOrCreateVJoyMap(Player player, Joystick joystick, int categoryId)
@@ -505,7 +505,7 @@ public static partial class Patches
             return -1;
 
         // Slots are scanned from 0 upward, so the lowest slot holding the joystick is reported.
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < Plugin.MAX_PLAYERS; i++)
         {
             var p = Unify.Input.RewiredInputManager.GetPlayer(i);
             if (p != null && p.controllers != null && p.controllers.ContainsController(joystick))
@@ -519,7 +519,7 @@ public static partial class Patches
     {
         // Slot 0 and slots outside 1 to 7 are never protected. Their joysticks may always be
         // reclaimed.
-        if (slot <= 0 || slot >= 8)
+        if (slot <= 0 || slot >= Plugin.MAX_PLAYERS)
             return false;
 
         if (activeGoatSlots != null && activeGoatSlots.Contains(slot))
@@ -537,7 +537,7 @@ public static partial class Patches
     }
 
     /// <summary>
-    /// P7.x: keep controller ownership aligned with expected co-op roster.
+    /// Keep controller ownership aligned with expected co-op roster.
     ///
     /// Invariant:
     /// - Every active extra goat slot always owns a controller.
@@ -569,12 +569,12 @@ public static partial class Patches
         {
             if (p == null || p.isLamb || !p.gameObject.activeSelf)
                 continue;
-            if (p.playerID >= 1 && p.playerID < 8)
+            if (p.playerID >= 1 && p.playerID < Plugin.MAX_PLAYERS)
                 activeGoatSlots.Add(p.playerID);
         }
 
         var missingExpectedSlots = new List<int>();
-        for (int slot = 1; slot < 8; slot++)
+        for (int slot = 1; slot < Plugin.MAX_PLAYERS; slot++)
         {
             if (!IsSlotExpectedToKeepJoystick(slot, activeGoatSlots))
                 continue;
@@ -628,7 +628,7 @@ public static partial class Patches
                 continue;
 
             // Ensure fresh exclusive ownership for this slot.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Plugin.MAX_PLAYERS; i++)
             {
                 var p = Unify.Input.RewiredInputManager.GetPlayer(i);
                 if (p != null && p.controllers != null)
@@ -704,7 +704,7 @@ public static partial class Patches
             return;
 
         bool shouldPruneRumble = false;
-        for (int slot = 1; slot < 8; slot++)
+        for (int slot = 1; slot < Plugin.MAX_PLAYERS; slot++)
         {
             bool hasController = SlotHasJoystick(slot);
             bool hasActivePlayer = FindActivePlayerBySlot(slot) != null;
@@ -728,7 +728,7 @@ public static partial class Patches
         var missing = new List<int>();
         // Only extra slots 2 to 7 are considered. Slots that are already pending are never
         // reported again.
-        for (int slot = 2; slot < 8; slot++)
+        for (int slot = 2; slot < Plugin.MAX_PLAYERS; slot++)
         {
             if (_pendingSpawnSlots.Contains(slot))
                 continue;
@@ -886,9 +886,8 @@ public static partial class Patches
                 // Stop once nothing is missing, pending or in flight, and either the
                 // revive/cutscene flow has cleared or this reason may run during it.
                 bool nothingToDo = !missing.Any() && !hasPending && !isBusy;
-                bool canRunInRevive = allowDuringReviveFlow;
 
-                if (nothingToDo && (!blocked || canRunInRevive))
+                if (nothingToDo && (!blocked || allowDuringReviveFlow))
                 {
                     // Only log when at least one poll ran.
                     if (attempts > 0)
