@@ -63,7 +63,7 @@ public static partial class Patches
             float now = Time.unscaledTime;
             // The window only ever grows: a new call that would end sooner never shortens a window
             // already open.
-            float until = now + 7f; // longer window so late per-slot WakeKnockedOutPlayer calls still inherit the correct health
+            float until = now + SacrificialReviveWindowSeconds; // longer window so late per-slot WakeKnockedOutPlayer calls still inherit the correct health
             if (until > _sacrificialReviveWindowUntil)
                 _sacrificialReviveWindowUntil = until;
 
@@ -164,7 +164,7 @@ public static partial class Patches
 
         // Only non-Lamb slots 1 to 7 are tracked as extra slots and respawned. The Lamb is handled
         // by the base game.
-        if (!playerFarming.isLamb && playerFarming.playerID >= 1 && playerFarming.playerID < 8)
+        if (!playerFarming.isLamb && playerFarming.playerID >= 1 && playerFarming.playerID < Plugin.MAX_PLAYERS)
         {
             MarkDesiredExtraSlot(playerFarming.playerID, true);
             QueuePostReviveHardReset(playerFarming, "WakeKnockedOutPlayer.Postfix");
@@ -255,9 +255,8 @@ public static partial class Patches
         // During the revive flow slots are spawned close together (0.15 s) so all of them return
         // with the revive; otherwise 0.75 s apart to avoid overlapping spawns.
         float interSpawnDelay   = allowDuringReviveFlow ? 0.15f : 0.75f;
-        float postCleanupDelay  = DelayedReviveRespawnInitialDelay;
 
-        yield return new WaitForSeconds(postCleanupDelay);
+        yield return new WaitForSeconds(DelayedReviveRespawnInitialDelay);
 
         foreach (int slot in missingSlots)
         {
@@ -713,7 +712,7 @@ public static partial class Patches
         Mouse mouse = ReInput.controllers.Mouse;
 
         // Keyboard and mouse are removed from Rewired players 1 to 7 and kept only on player 0.
-        for (int playerID = 1; playerID < 8; playerID++)
+        for (int playerID = 1; playerID < Plugin.MAX_PLAYERS; playerID++)
         {
             var rPlayer = RewiredInputManager.GetPlayer(playerID);
             if (rPlayer != null)

@@ -72,10 +72,10 @@ public static partial class Patches
         if (playerId < 2 || playerId >= Plugin.IndicatorColors.Length)
             return;
 
-        var wcag = Plugin.IndicatorColors[playerId];
+        var indicatorColor = Plugin.IndicatorColors[playerId];
         string label = (playerId + 1).ToString();
 
-        if (__instance.GoatImage) __instance.GoatImage.color = wcag;
+        if (__instance.GoatImage) __instance.GoatImage.color = indicatorColor;
         if (__instance.UserName) __instance.UserName.text = label;
 
         ApplyIndicator(player, playerId);
@@ -197,7 +197,7 @@ public static partial class Patches
             return;
 
         // A floor of 8 slots, raised further to cover both the list length and playersCount.
-        int required = 8;
+        int required = Plugin.MAX_PLAYERS;
         if (PlayerFarming.players != null)
             required = Mathf.Max(required, PlayerFarming.players.Count);
         required = Mathf.Max(required, PlayerFarming.playersCount);

@@ -245,7 +245,7 @@ namespace COTLMultiplayerExpansion
                 return -1;
 
             int playerId = player.playerID;
-            if (playerId >= 0 && playerId < 8)
+            if (playerId >= 0 && playerId < Plugin.MAX_PLAYERS)
                 return playerId;
 
             return -1;
@@ -350,7 +350,7 @@ namespace COTLMultiplayerExpansion
             // The floor of 8 matches the 0 to 7 playerID fallback in GetClearRubblePlayerIndex.
             // The size is raised further by the list count, playersCount and this player's index
             // plus one. For example, 9 players give 9, and a player at index 10 gives 11.
-            int required = 8;
+            int required = Plugin.MAX_PLAYERS;
             if (PlayerFarming.players != null)
                 required = Mathf.Max(required, PlayerFarming.players.Count);
             required = Mathf.Max(required, PlayerFarming.playersCount);
@@ -398,7 +398,7 @@ namespace COTLMultiplayerExpansion
 
             PrunePlayerWorkActivatingPlayers(interaction);
 
-            int required = 8;
+            int required = Plugin.MAX_PLAYERS;
             if (PlayerFarming.players != null)
                 required = Mathf.Max(required, PlayerFarming.players.Count);
             required = Mathf.Max(required, PlayerFarming.playersCount);
@@ -823,7 +823,7 @@ namespace COTLMultiplayerExpansion
         /// </summary>
         private static int GetRequiredPlayerCapacity()
         {
-            int required = 8;
+            int required = Plugin.MAX_PLAYERS;
             if (PlayerFarming.players != null)
                 required = Mathf.Max(required, PlayerFarming.players.Count);
             return Mathf.Max(required, PlayerFarming.playersCount);
@@ -844,7 +844,7 @@ namespace COTLMultiplayerExpansion
             // 3 and 4.
             if (extraSlots.Count == 0 && _podiumExtraCount > 0)
             {
-                for (int i = 2; i < 2 + _podiumExtraCount && i < 8; i++)
+                for (int i = 2; i < 2 + _podiumExtraCount && i < Plugin.MAX_PLAYERS; i++)
                     extraSlots.Add(i);
             }
 
@@ -869,7 +869,7 @@ namespace COTLMultiplayerExpansion
             List<int> extraSlots = GetActiveExtraSlotsForPodiums();
             if (extraSlots.Count == 0 && _podiumExtraCount > 0)
             {
-                for (int i = 2; i < 2 + _podiumExtraCount && i < 8; i++)
+                for (int i = 2; i < 2 + _podiumExtraCount && i < Plugin.MAX_PLAYERS; i++)
                     extraSlots.Add(i);
             }
 
