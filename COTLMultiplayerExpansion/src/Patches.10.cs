@@ -24,7 +24,7 @@ namespace COTLMultiplayerExpansion
             foreach (var p in PlayerFarming.players)
             {
                 if (p == null || p.isLamb) continue;
-                if (p.playerID >= 2 && p.playerID < 8 && !list.Contains(p.playerID))
+                if (p.playerID >= 2 && p.playerID < Plugin.MAX_PLAYERS && !list.Contains(p.playerID))
                     list.Add(p.playerID);
             }
             list.Sort();
@@ -164,7 +164,7 @@ namespace COTLMultiplayerExpansion
             int inferred = numeric - 1;
             // Only slots 2 to 7 count as extra players. Labels P1 and P2 belong to the base
             // players, and anything above P8 is out of range.
-            if (inferred < 2 || inferred >= 8) return false;
+            if (inferred < 2 || inferred >= Plugin.MAX_PLAYERS) return false;
             slot = inferred;
             return true;
         }
@@ -198,8 +198,7 @@ namespace COTLMultiplayerExpansion
             {
                 // The twin is read through reflection, so a missing field or a failed read leaves
                 // twin null and only this podium is relaxed.
-                var tv = _twinPodiumField != null ? _twinPodiumField.GetValue(podium) : null;
-                twin = tv as Interaction_WeaponSelectionPodium;
+                twin = (_twinPodiumField != null ? _twinPodiumField.GetValue(podium) : null) as Interaction_WeaponSelectionPodium;
             }
             catch { twin = null; }
             if (twin != null)
@@ -287,8 +286,7 @@ namespace COTLMultiplayerExpansion
 
             // The interacting player is passed as owner, but EnsurePodiumCloneOwner clears
             // playerFarming either way, so any player can take the weapon.
-            var owner = pf;
-            EnsurePodiumCloneOwner(__instance, slot, owner, true);
+            EnsurePodiumCloneOwner(__instance, slot, pf, true);
             // This always returns true, so the game's own interact logic still runs.
             return true;
         }
@@ -323,7 +321,7 @@ namespace COTLMultiplayerExpansion
             try
             {
                 var lvObj = _podiumWeaponLevelField != null ? _podiumWeaponLevelField.GetValue(sourcePodium) : null;
-                if (lvObj is int pl && pl > 0) extraWeaponLevel = pl;
+                if (lvObj is int podiumLevel && podiumLevel > 0) extraWeaponLevel = podiumLevel;
             }
             catch { /* ignore */ }
 
@@ -474,8 +472,7 @@ namespace COTLMultiplayerExpansion
                 // The Lamb always takes offset 0; other players index by playerID, clamped into
                 // the table, so any ID past the end shares the last offset.
                 int offsetIndex = player.isLamb ? 0 : Mathf.Clamp(player.playerID, 1, SpawnOffsets.Length - 1);
-                Vector3 target = entryPosition + SpawnOffsets[offsetIndex];
-                player.transform.position = target;
+                player.transform.position = entryPosition + SpawnOffsets[offsetIndex];
             }
         }
 
@@ -659,8 +656,8 @@ namespace COTLMultiplayerExpansion
                 // not legitimately downed.
                 if ((regroupAll && !legitimatelyDowned) || invalid || Vector2.Distance(pos, lamb.transform.position) > 16f)
                 {
-                    int offset = Mathf.Clamp(p.playerID, 1, InitialSpawnOffsets.Length - 1);
-                    p.transform.position = lamb.transform.position + InitialSpawnOffsets[offset];
+                    int offsetIndex = Mathf.Clamp(p.playerID, 1, InitialSpawnOffsets.Length - 1);
+                    p.transform.position = lamb.transform.position + InitialSpawnOffsets[offsetIndex];
                     if (p.state != null)
                     {
                         p.state.LockStateChanges = false;

@@ -554,8 +554,7 @@ namespace COTLMultiplayerExpansion
                     if (spawnIndex < 1 || spawnIndex >= SpawnOffsets.Length)
                         spawnIndex = Mathf.Clamp(spawnIndex, 1, SpawnOffsets.Length - 1);
 
-                    Vector3 spawnPos = lamb.transform.position + SpawnOffsets[spawnIndex];
-                    p.transform.position = spawnPos;
+                    p.transform.position = lamb.transform.position + SpawnOffsets[spawnIndex];
 
                     EnsurePlayerAwakeAfterRespawn(p, "RoomEntry:" + reason);
                     EnsureExtraSpawnStateUnlocked(p, "RoomEntry:" + reason);
@@ -816,9 +815,9 @@ namespace COTLMultiplayerExpansion
             // returns false for repeats.
             if (_suppressedHeartEffectLogs.Add(instanceId))
             {
-                int owner = parentHearts.playerFarming != null ? parentHearts.playerFarming.playerID : -1;
+                int ownerId = parentHearts.playerFarming != null ? parentHearts.playerFarming.playerID : -1;
                 Plugin.Log.LogWarning("[MP] Suppressing stale heart effect for ownerID="
-                                    + owner + ", heartInstance=" + instanceId);
+                                    + ownerId + ", heartInstance=" + instanceId);
             }
             return true;
         }

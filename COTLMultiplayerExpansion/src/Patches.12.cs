@@ -427,27 +427,26 @@ public static partial class Patches
         _extraHeartBars[p.playerID] = clone;
 
         // Bind the cloned bar to this player through InitDungeon.
-        HUD_Hearts hp = clone.GetComponent<HUD_Hearts>();
-        if (hp != null)
+        HUD_Hearts cloneHearts = clone.GetComponent<HUD_Hearts>();
+        if (cloneHearts != null)
         {
             // Health events and the owner copied from the player-2 bar are dropped before
             // InitDungeon binds the clone to p.
-            TryClearHudHeartEvents(hp);
-            hp.playerFarming = null;
-            hp.InitDungeon(p);
+            TryClearHudHeartEvents(cloneHearts);
+            cloneHearts.playerFarming = null;
+            cloneHearts.InitDungeon(p);
             // Setting hudHearts before SetActive lets the OnEnable prefix treat this bar as
             // canonical for p.
-            p.hudHearts = hp;
+            p.hudHearts = cloneHearts;
             clone.SetActive(true);
-            SyncFaithAmmoForOwner(p, hp, $"HealthManager_Init(playerID={p.playerID})", true);
+            SyncFaithAmmoForOwner(p, cloneHearts, $"HealthManager_Init(playerID={p.playerID})", true);
             Plugin.Log.LogInfo($"HealthManager: spawned heart bar for playerID={p.playerID} at stack index {stackIndex}");
 
             // Re-assert owner binding on the next frame so the spawned bar
             // survives later HUD changes.
-            HUD_Hearts spawnedHearts = hp;
             CoopManager ci = CoopManager.Instance;
             if (ci != null)
-                ci.StartCoroutine(ReassignHudHeartsNextFrame(p, spawnedHearts));
+                ci.StartCoroutine(ReassignHudHeartsNextFrame(p, cloneHearts));
         }
         else
         {
