@@ -155,10 +155,9 @@ namespace COTLMultiplayerExpansion
             // group if there is no altar, instead of being let through.
             if (Patches.IsTempleBusyForExit())
             {
-                Transform triggerPlayerTransform = player.transform;
                 var altar = FindObjectOfType<Interaction_TempleAltar>();
                 if (altar != null)
-                    triggerPlayerTransform.position = altar.transform.position;
+                    player.transform.position = altar.transform.position;
                 else
                     MovePlayerInside(building, player, player.transform.position);
                 return true;
@@ -380,9 +379,8 @@ namespace COTLMultiplayerExpansion
             var collision = FindReplayCollider();
             int entered = CountActiveVotes(_enteredPlayers);
             int denied = CountActiveVotes(_deniedPlayers);
-            int finalEntered = entered;
             Plugin.Log.LogInfo(
-                "[RoomVote] BUILDING ENTRY APPROVED (" + finalEntered + " entered, " + denied + " denied): " + reason + ".");
+                "[RoomVote] BUILDING ENTRY APPROVED (" + entered + " entered, " + denied + " denied): " + reason + ".");
 
             // This must run before the replay so the game's transition sees the players in their
             // approved state.
@@ -519,7 +517,7 @@ namespace COTLMultiplayerExpansion
             {
                 // Only slots 0..7 on active objects count. If two players share a slot, the first
                 // one listed wins.
-                if (player == null || player.playerID < 0 || player.playerID >= 8)
+                if (player == null || player.playerID < 0 || player.playerID >= Plugin.MAX_PLAYERS)
                     continue;
                 if (player.gameObject == null || !player.gameObject.activeInHierarchy || !seenSlots.Add(player.playerID))
                     continue;

@@ -777,8 +777,7 @@ namespace COTLMultiplayerExpansion
                 RectTransform child = self.GetChild(i) as RectTransform;
                 if (child == null)
                     continue;
-                Graphic[] graphics = child.GetComponentsInChildren<Graphic>(true);
-                if (graphics.Length > 0)
+                if (child.GetComponentsInChildren<Graphic>(true).Length > 0)
                     results.Add(child);
             }
             if (results.Count == 0)
@@ -865,7 +864,7 @@ namespace COTLMultiplayerExpansion
                 }
             }
             Vector2 visualCenter = (min + max) * 0.5f;
-            Vector2 target = (Vector2)CameraManager.instance.CameraRef.WorldToScreenPoint(_owner.transform.position + new Vector3(0f, 2.15f, 0f));
+            Vector2 target = CameraManager.instance.CameraRef.WorldToScreenPoint(_owner.transform.position + new Vector3(0f, 2.15f, 0f));
             // The clamp keeps the minigame on screen when the owner walks near an edge or out of
             // view.
             target.x = Mathf.Clamp(target.x, Screen.width * 0.12f, Screen.width * 0.88f);
@@ -931,8 +930,7 @@ namespace COTLMultiplayerExpansion
 
         private void MakeBackgroundTransparent(RectTransform visual)
         {
-            Graphic[] graphics = visual.GetComponentsInChildren<Graphic>(true);
-            foreach (Graphic graphic in graphics)
+            foreach (Graphic graphic in visual.GetComponentsInChildren<Graphic>(true))
             {
                 if (graphic == null || !(graphic is Image || graphic is RawImage))
                     continue;
@@ -942,9 +940,8 @@ namespace COTLMultiplayerExpansion
 
                 // Some panels are unnamed Images/RawImages rather than
                 // Background objects, so large images are faded as well.
-                RectTransform rect = graphic.rectTransform;
                 Vector3[] corners = new Vector3[4];
-                rect.GetWorldCorners(corners);
+                graphic.rectTransform.GetWorldCorners(corners);
                 Vector2 p0 = RectTransformUtility.WorldToScreenPoint(null, corners[0]);
                 Vector2 p2 = RectTransformUtility.WorldToScreenPoint(null, corners[2]);
                 float spriteWidth = Mathf.Abs(p2.x - p0.x);

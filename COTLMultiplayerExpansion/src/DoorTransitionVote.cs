@@ -462,7 +462,7 @@ namespace COTLMultiplayerExpansion
 
             foreach (PlayerFarming player in PlayerFarming.players)
             {
-                if (player == null || player.playerID < 0 || player.playerID >= 8) continue;
+                if (player == null || player.playerID < 0 || player.playerID >= Plugin.MAX_PLAYERS) continue;
                 if (player.gameObject == null || !player.gameObject.activeInHierarchy) continue;
                 if (seen.Add(player.playerID)) result.Add(player);
             }
