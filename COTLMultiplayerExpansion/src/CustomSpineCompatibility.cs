@@ -20,11 +20,11 @@ namespace COTLMultiplayerExpansion
         private const string MatchPlayerTwo = "Match Player 2";
         private const string CotlmpDefault = "COTLMP default goat";
 
-        private static readonly string[] SlotChoices = new string[8];
-        private static readonly string[] ResolvedSelections = new string[8];
-        private static readonly object[] ResolvedAssets = new object[8];
-        private static readonly object[] SlotDropdowns = new object[8];
-        private static readonly bool[] ApplyScheduled = new bool[8];
+        private static readonly string[] SlotChoices = new string[Plugin.MAX_PLAYERS];
+        private static readonly string[] ResolvedSelections = new string[Plugin.MAX_PLAYERS];
+        private static readonly object[] ResolvedAssets = new object[Plugin.MAX_PLAYERS];
+        private static readonly object[] SlotDropdowns = new object[Plugin.MAX_PLAYERS];
+        private static readonly bool[] ApplyScheduled = new bool[Plugin.MAX_PLAYERS];
         private static string[] _dropdownOptions = Array.Empty<string>();
 
         private static Plugin _host;
@@ -50,7 +50,7 @@ namespace COTLMultiplayerExpansion
         private static bool _bleatWarningLogged;
         private static bool _skinIdentityWarningLogged;
         private static bool _hurtSkinWarningLogged;
-        private static readonly bool[] HurtSkinGuardLogged = new bool[8];
+        private static readonly bool[] HurtSkinGuardLogged = new bool[Plugin.MAX_PLAYERS];
 
         internal static void Initialize(Plugin host, Harmony harmony)
         {
@@ -101,7 +101,7 @@ namespace COTLMultiplayerExpansion
 
             // Even slots (players 3, 5, 7) default to matching player one and odd slots to player
             // two, so each extra player alternates between the two existing looks.
-            for (int slot = 2; slot < 8; slot++)
+            for (int slot = 2; slot < Plugin.MAX_PLAYERS; slot++)
                 SlotChoices[slot] = slot % 2 == 0 ? MatchPlayerOne : MatchPlayerTwo;
             // Set before patching so the patches are live as soon as they install; if any patch
             // step throws, the catch clears the flag and every patch becomes a pass-through.
@@ -268,7 +268,7 @@ namespace COTLMultiplayerExpansion
             // Only players 3-8 whose skeleton asset is still the one resolved for their slot are
             // refreshed. This leaves vanilla skeletons and the skeletons of players one and two
             // alone.
-            if (!_active || player == null || player.playerID < 2 || player.playerID >= 8 ||
+            if (!_active || player == null || player.playerID < 2 || player.playerID >= Plugin.MAX_PLAYERS ||
                 !ShouldPreserveCustomSpineColor(player) || _refreshAnimationFromStateMethod == null)
                 return;
 
@@ -320,7 +320,7 @@ namespace COTLMultiplayerExpansion
                 // CultTweaker keeps a single global fleece index for player one; an extra player
                 // would pick it up as well. Setting it to -1 during SetSkin hides it, and Changed
                 // makes sure only a value this prefix replaced gets restored.
-                if (!_active || __instance == null || __instance.playerID < 2 || __instance.playerID >= 8 || _cultTweakerFleeceIndexP1Field == null)
+                if (!_active || __instance == null || __instance.playerID < 2 || __instance.playerID >= Plugin.MAX_PLAYERS || _cultTweakerFleeceIndexP1Field == null)
                     return;
 
                 try
@@ -385,7 +385,7 @@ namespace COTLMultiplayerExpansion
                     // state machine; the player is read from its captured "this" field.
                     if (player == null)
                         player = AccessTools.Field(__instance.GetType(), "<>4__this")?.GetValue(__instance) as PlayerFarming;
-                    if (player == null || player.playerID < 2 || player.playerID >= 8)
+                    if (player == null || player.playerID < 2 || player.playerID >= Plugin.MAX_PLAYERS)
                         return;
 
                     var overrides = _playerBleatOverrideProperty.GetValue(null, null) as IDictionary;
@@ -448,7 +448,7 @@ namespace COTLMultiplayerExpansion
             public static void Prefix(PlayerFarming __instance, out CotlApiPlayerSkinState __state)
             {
                 __state = new CotlApiPlayerSkinState();
-                if (!_active || __instance == null || __instance.playerID < 2 || __instance.playerID >= 8)
+                if (!_active || __instance == null || __instance.playerID < 2 || __instance.playerID >= Plugin.MAX_PLAYERS)
                     return;
 
                 __state.Player = __instance;
@@ -485,7 +485,7 @@ namespace COTLMultiplayerExpansion
 
             public static void Postfix(PlayerFarming __instance, bool BlackAndWhite)
             {
-                if (!_active || __instance == null || __instance.playerID < 2 || __instance.playerID >= 8 ||
+                if (!_active || __instance == null || __instance.playerID < 2 || __instance.playerID >= Plugin.MAX_PLAYERS ||
                     _apiPlayerSetSkinPatchMethod == null || !ShouldPreserveCustomSpineColor(__instance))
                     return;
 
@@ -660,7 +660,7 @@ namespace COTLMultiplayerExpansion
         private static void PlayerSpineRoute_Prefix(PlayerFarming __instance, out SelectionRouteState __state)
         {
             __state = new SelectionRouteState();
-            if (!_active || __instance == null || __instance.playerID < 2 || __instance.playerID >= 8)
+            if (!_active || __instance == null || __instance.playerID < 2 || __instance.playerID >= Plugin.MAX_PLAYERS)
                 return;
 
             try
@@ -699,7 +699,7 @@ namespace COTLMultiplayerExpansion
         {
             // Players 3-8 are handled entirely here, and the original is always skipped for them;
             // an unknown name is logged and dropped, so the current choice stays as it is.
-            if (!_active || __1 < 2 || __1 >= 8)
+            if (!_active || __1 < 2 || __1 >= Plugin.MAX_PLAYERS)
                 return true;
 
             if (IsRegisteredSelection(__0))
@@ -732,7 +732,7 @@ namespace COTLMultiplayerExpansion
             RefreshDropdownOptions();
             // A spine registered later can make a saved choice resolvable, so every slot's
             // resolved selection and asset are recomputed.
-            for (int slot = 2; slot < 8; slot++)
+            for (int slot = 2; slot < Plugin.MAX_PLAYERS; slot++)
                 RefreshResolvedSelection(slot);
         }
 
@@ -761,7 +761,7 @@ namespace COTLMultiplayerExpansion
             // True only when the player's live skeleton asset is the exact registered object
             // resolved for its slot. A stale asset, a slot set to the default goat, or an
             // unregistered selection all return false.
-            if (!_active || player == null || player.playerID < 2 || player.playerID >= 8 ||
+            if (!_active || player == null || player.playerID < 2 || player.playerID >= Plugin.MAX_PLAYERS ||
                 SlotChoices[player.playerID] == CotlmpDefault || player.Spine == null)
                 return false;
 
@@ -783,7 +783,7 @@ namespace COTLMultiplayerExpansion
                 return;
             }
 
-            for (int slot = 2; slot < 8; slot++)
+            for (int slot = 2; slot < Plugin.MAX_PLAYERS; slot++)
             {
                 // Must agree with the defaults set in Initialize so that an unsaved slot behaves
                 // the same with or without the settings UI.
@@ -846,7 +846,7 @@ namespace COTLMultiplayerExpansion
 
         private static void SetSlotChoice(int slot, string choice, bool updateDropdown)
         {
-            if (slot < 2 || slot >= 8 || !IsChoiceAvailable(choice))
+            if (slot < 2 || slot >= Plugin.MAX_PLAYERS || !IsChoiceAvailable(choice))
                 return;
 
             SlotChoices[slot] = choice;
@@ -859,7 +859,7 @@ namespace COTLMultiplayerExpansion
 
         private static void ScheduleMatchingPlayers(string matchChoice)
         {
-            for (int slot = 2; slot < 8; slot++)
+            for (int slot = 2; slot < Plugin.MAX_PLAYERS; slot++)
             {
                 if (SlotChoices[slot] != matchChoice)
                     continue;
@@ -1014,7 +1014,7 @@ namespace COTLMultiplayerExpansion
             }
 
             _dropdownOptions = choices.ToArray();
-            for (int slot = 2; slot < 8; slot++)
+            for (int slot = 2; slot < Plugin.MAX_PLAYERS; slot++)
                 SetDropdownOptions(SlotDropdowns[slot], _dropdownOptions);
         }
 
