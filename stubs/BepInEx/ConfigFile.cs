@@ -70,7 +70,7 @@ public sealed class ConfigFile
 
     private static string Format(object value)
     {
-        if (value is bool flag) return flag ? "true" : "false";
+        if (value is bool boolean) return boolean ? "true" : "false";
         return Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 

@@ -150,9 +150,9 @@ public class GameObject : Object
     public void SetActive(bool value)
     {
         if (_activeSelf == value) return;
-        bool was = activeInHierarchy;
+        bool wasActive = activeInHierarchy;
         _activeSelf = value;
-        Lifecycle.ActiveChanged(this, was);
+        Lifecycle.ActiveChanged(this, wasActive);
     }
 
     public static GameObject Find(string name) => all.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
@@ -257,10 +257,10 @@ public class GameObject : Object
         foreach (Component c in src.components)
         {
             if (c is Transform || !c) continue;
-            var cc = (Component)Activator.CreateInstance(c.GetType(), true);
-            cc.gameObject = copy;
-            copy.components.Add(cc);
-            map[c] = cc;
+            var componentCopy = (Component)Activator.CreateInstance(c.GetType(), true);
+            componentCopy.gameObject = copy;
+            copy.components.Add(componentCopy);
+            map[c] = componentCopy;
         }
         foreach (Transform child in src._transform.children)
         {
@@ -425,10 +425,10 @@ public class Transform : Component, IEnumerable
     public void SetParent(Transform p, bool worldPositionStays)
     {
         Vector3 world = position;
-        bool was = gameObject.activeInHierarchy;
+        bool wasActive = gameObject.activeInHierarchy;
         SetParentRaw(p);
         if (worldPositionStays) position = world;
-        Lifecycle.ActiveChanged(gameObject, was);
+        Lifecycle.ActiveChanged(gameObject, wasActive);
     }
     internal void SetParentRaw(Transform p)
     {

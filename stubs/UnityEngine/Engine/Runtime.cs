@@ -118,11 +118,11 @@ public sealed class Coroutine : YieldInstruction
             catch (Exception e) { Debug.LogException(e); done = true; return; }
             if (done) return;
             if (!more) { _stack.Pop(); continue; }
-            object y = top.Current;
-            if (y is IEnumerator nested) { _stack.Push(nested); continue; }
-            _wait = y;
-            if (y is WaitForSeconds w) _waitUntil = Time.time + w.seconds;
-            else if (y is WaitForSecondsRealtime r) _waitUntil = Time.realtimeSinceStartup + r.waitTime;
+            object yielded = top.Current;
+            if (yielded is IEnumerator nested) { _stack.Push(nested); continue; }
+            _wait = yielded;
+            if (yielded is WaitForSeconds w) _waitUntil = Time.time + w.seconds;
+            else if (yielded is WaitForSecondsRealtime r) _waitUntil = Time.realtimeSinceStartup + r.waitTime;
             return;
         }
         done = true;
@@ -228,9 +228,9 @@ public static class PlayerPrefs
             if (!File.Exists(FilePath)) return _values;
             foreach (string line in File.ReadAllLines(FilePath))
             {
-                string[] p = line.Split('\t');
-                if (p.Length < 3) continue;
-                _values[p[0]] = p[1] == "i" ? int.Parse(p[2], CultureInfo.InvariantCulture) : (object)p[2];
+                string[] parts = line.Split('\t');
+                if (parts.Length < 3) continue;
+                _values[parts[0]] = parts[1] == "i" ? int.Parse(parts[2], CultureInfo.InvariantCulture) : (object)parts[2];
             }
             return _values;
         }
