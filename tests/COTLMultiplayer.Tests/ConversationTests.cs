@@ -31,7 +31,7 @@ public class ConversationTests
     {
         Host.OpenBaseScene();
         Host.PlugInJoysticks(2);
-        int log = ManualLogSource.Lines.Count;
+        int logStart = ManualLogSource.Lines.Count;
         var p = PlayerFarming.players.OrderBy(x => x.playerID).ToList();
         var npc = new GameObject("Follower", typeof(interaction_FollowerInteraction));
         p[2].interactor.CurrentInteraction = npc.GetComponent<interaction_FollowerInteraction>();
@@ -40,7 +40,7 @@ public class ConversationTests
         Talk(npc, 2);
         FrameLoop.Run(1f);
 
-        Assert.Contains(ManualLogSource.Lines.Skip(log), l => l.EndsWith("[QoL] Opened non-blocking NPC conversation for player 3"));
+        Assert.Contains(ManualLogSource.Lines.Skip(logStart), l => l.EndsWith("[QoL] Opened non-blocking NPC conversation for player 3"));
         Assert.False(LetterBox.IsPlaying);
         Assert.NotEqual(StateMachine.State.InActive, p[0].state.CURRENT_STATE);
         Vector3 before = p[1].transform.position;
@@ -55,7 +55,7 @@ public class ConversationTests
         Assert.True(MMConversation.isPlaying);
         Press(p[2], 64);
         Assert.False(MMConversation.isPlaying);
-        Assert.Contains(ManualLogSource.Lines.Skip(log), l => l.EndsWith("[QoL] Closed non-blocking NPC conversation"));
+        Assert.Contains(ManualLogSource.Lines.Skip(logStart), l => l.EndsWith("[QoL] Closed non-blocking NPC conversation"));
         FrameLoop.Run(0.5f);
         Assert.All(p, x => Assert.Equal(StateMachine.State.Idle, x.state.CURRENT_STATE));
         Assert.Same(p[0], UINavigatorNew.Instance.AllowInputOnlyFromPlayer);
@@ -65,6 +65,6 @@ public class ConversationTests
         Talk(null, 3);
         FrameLoop.Run(20.5f);
         Assert.False(MMConversation.isPlaying);
-        Assert.Contains(ManualLogSource.Lines.Skip(log), l => l.Contains("[Emergency] Forcibly closed a stuck conversation"));
+        Assert.Contains(ManualLogSource.Lines.Skip(logStart), l => l.Contains("[Emergency] Forcibly closed a stuck conversation"));
     }
 }

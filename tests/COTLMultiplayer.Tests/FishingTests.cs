@@ -11,7 +11,7 @@ public class FishingTests
     {
         Host.OpenBaseScene();
         Host.PlugInJoysticks(7);
-        int log = ManualLogSource.Lines.Count, unity = Debug.Lines.Count;
+        int logStart = ManualLogSource.Lines.Count, unityLogStart = Debug.Lines.Count;
         var spot = new GameObject("Fishing", typeof(Interaction_Fishing)).GetComponent<Interaction_Fishing>();
         spot.fishable = new GameObject("Fish", typeof(Fishable)).GetComponent<Fishable>();
         foreach (int id in new[] { 4, 0 })
@@ -24,12 +24,12 @@ public class FishingTests
         }
         FrameLoop.Run(1f);
 
-        Assert.Contains(ManualLogSource.Lines.Skip(log), l => l.Contains("[MP] Ignored fishing interaction for unsupported playerID=4"));
+        Assert.Contains(ManualLogSource.Lines.Skip(logStart), l => l.Contains("[MP] Ignored fishing interaction for unsupported playerID=4"));
         Assert.Equal(0, spot.fishable.CaughtBy.playerID);
-        var steps = Debug.Lines.Skip(unity).ToList();
+        var steps = Debug.Lines.Skip(unityLogStart).ToList();
         Assert.Contains("[Unity Log] Fish caught by player 0 of 2", steps);
         Assert.Contains("[Unity Log] No catch for player 1 of 2", steps);
-        Assert.DoesNotContain(ManualLogSource.Lines.Skip(log), l => l.Contains("Exception") || l.Contains("Suppressed"));
+        Assert.DoesNotContain(ManualLogSource.Lines.Skip(logStart), l => l.Contains("Exception") || l.Contains("Suppressed"));
         Assert.Equal(8, PlayerFarming.players.Count);
         Assert.Equal(8, PlayerFarming.playersCount);
     }

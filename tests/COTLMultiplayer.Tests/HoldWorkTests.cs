@@ -11,7 +11,7 @@ public class HoldWorkTests
     {
         Host.OpenBaseScene();
         Host.PlugInJoysticks(4);
-        int log = ManualLogSource.Lines.Count;
+        int logStart = ManualLogSource.Lines.Count;
         var rubble = new GameObject("Rubble", typeof(Interaction_PlayerClearRubble)).GetComponent<Interaction_PlayerClearRubble>();
         rubble.RequireUseOthersFirst = true;
         var workers = PlayerFarming.players.Where(p => p.playerID == 0 || p.playerID == 4).ToList();
@@ -32,7 +32,7 @@ public class HoldWorkTests
             player.rewiredPlayer.SetButton(9, false);
         FrameLoop.Step();
 
-        var lines = ManualLogSource.Lines.Skip(log).ToList();
+        var lines = ManualLogSource.Lines.Skip(logStart).ToList();
         Assert.Contains("[Info   :COTL Multiplayer Expansion 8P] [MP] Expanded Interaction_PlayerClearRubble.buttonDown to 8", lines);
         Assert.DoesNotContain(lines, l => l.Contains("Suppressed") || l.Contains("Exception"));
         Assert.All(workers, p => Assert.Equal(StateMachine.State.Idle, p.state.CURRENT_STATE));
