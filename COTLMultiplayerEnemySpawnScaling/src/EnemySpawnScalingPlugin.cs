@@ -295,15 +295,15 @@ namespace COTLMultiplayerEnemySpawnScaling
             int actualPlayers = GetActualPlayerCount();
             // The multiplier rises by 0.5 per player above two. Example: 5 players give 1 + 0.5*3
             // = 2.5x.
-            float multiplierf = 1f + 0.50f * Mathf.Max(0, actualPlayers - 2);
-            if (multiplierf <= 1f)
+            float multiplier = 1f + 0.50f * Mathf.Max(0, actualPlayers - 2);
+            if (multiplier <= 1f)
                 return true;
 
             // totalHP and HP get the same factor, so the health fraction stays the same.
-            health.totalHP *= multiplierf;
-            health.HP *= multiplierf;
+            health.totalHP *= multiplier;
+            health.HP *= multiplier;
             EnemySpawnScalingPlugin.Log.LogInfo(
-                $"[SpawnScale] boss-health source={source} enemy={GetEnemyName(go)} mult={multiplierf:0.00} players={actualPlayers}");
+                $"[SpawnScale] boss-health source={source} enemy={GetEnemyName(go)} mult={multiplier:0.00} players={actualPlayers}");
             return true;
         }
 
