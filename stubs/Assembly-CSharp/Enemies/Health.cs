@@ -21,7 +21,7 @@ public class Health : MonoBehaviour
     public float totalHP = 1f;
     public float HP = 1f;
 
-    // Read by name through reflection (Patches.4.cs EnsureHealthReflection) and cleared on revive.
+    // Read by name through reflection (Patches.ReviveRecovery.cs EnsureHealthReflection) and cleared on revive.
     public bool invincible;
     public bool untouchable;
     public bool IgnoreProjectiles;

@@ -15,7 +15,7 @@ public static class InputManager
     }
 }
 
-// Action ids match the bindings the plug-in installs on vJoy pads (Patches.6.cs, TransitionStabilizer.cs).
+// Action ids match the bindings the plug-in installs on vJoy pads (Patches.ControllersAndRespawn.cs, TransitionStabilizer.cs).
 public class RewiredGameplayInputSource
 {
     private const int InteractAction = 9;
